@@ -1,0 +1,235 @@
+using System.Reflection;
+using BepInEx.Bootstrap;
+using HarmonyLib;
+using UnityEngine;
+
+namespace NormeNia
+{
+    // Eases the large map's zoom towards where the wheel put it, optionally keeping the point
+    // under the cursor in place, and pans smoothly to a chosen spot.
+    internal static class SmoothZoom
+    {
+        /// <summary>
+        /// Suppress is set during Tick and cleared by the patch's finalizer after each update.
+        /// Settled is true only once no pan is pending and the zoom has arrived.
+        /// </summary>
+        internal static bool Suppress;
+        internal static bool Settled;
+
+        static readonly FieldInfo MapOffset = AccessTools.Field(typeof(Minimap), "m_mapOffset");
+        static readonly FieldInfo DragView = AccessTools.Field(typeof(Minimap), "m_dragView");
+        /// <summary>
+        /// Checked once, when the type is first used.
+        /// </summary>
+        static readonly bool SeneaLZooms = Chainloader.PluginInfos.ContainsKey("seneaL.valheim.ui");
+
+        // The longest frame time one step may use.
+        const float MaxStep = 0.05f;
+
+        // How far from the centre a point may lie.
+        const float WorldEdge = 10500f;
+
+        static float _target;
+        static float _written;
+        static bool _anchored;
+        static bool _focus;
+        static float _focusX;
+        static float _focusZ;
+        static float _anchorWorldX;
+        static float _anchorWorldZ;
+        static float _anchorNormX;
+        static float _anchorNormY;
+        static bool _seneaLLogged;
+
+        internal static void Tick(Minimap map, Player player, bool takeInput)
+        {
+            float zoom = map.LargeZoom;
+            if (SeneaLZooms)
+            {
+                if (!_seneaLLogged)
+                {
+                    _seneaLLogged = true;
+                    Plugin.Log.LogInfo("SeneaL UI is loaded and smooths the map zoom itself - smooth zoom here is off.");
+                }
+                Rest(zoom);
+                Settled = false;
+                return;
+            }
+            if (!Plugin.SmoothMapZoom.Value || map.m_mode != Minimap.MapMode.Large || !takeInput || player == null
+                || MapOffset == null || Minimap.InTextInput() || ZInput.IsGamepadActive())
+            {
+                // Any failed condition resets the state, so the next wheel notch starts from the
+                // zoom as it currently is.
+                Rest(zoom);
+                Settled = false;
+                return;
+            }
+            // Something else changed the zoom: start again from there.
+            if (_written <= 0f || Mathf.Abs(Mathf.Log(zoom / _written)) > 0.0001f)
+            {
+                Rest(zoom);
+            }
+
+            float wheel = ZInput.GetMouseScrollWheel();
+            if (wheel != 0f)
+            {
+                float step = (PrecisionHeld() ? Plugin.PrecisionZoomPercent.Value : Plugin.MapZoomStepPercent.Value) / 100f;
+                // Wheel up zooms in by dividing. With a step of 0.1, in is ×0.909 and out is ×1.1,
+                // so one notch each way cancels exactly.
+                float factor = wheel > 0f ? 1f / (1f + step) : 1f + step;
+                float before = _target;
+                _target = Mathf.Clamp(_target * factor, map.m_minZoom, map.m_maxZoom);
+
+                // Stop just short of the zoom where labels hide or show, so one notch crosses it.
+                float hideFrom = Plugin.HideLabelsFromZoom.Value;
+                if (wheel > 0f && hideFrom < 100f && Plugin.HideLabelsScale.Value != 0)
+                {
+                    float threshold = ZoomMath.ZoomAtLogPercent(hideFrom, map.m_minZoom, map.m_maxZoom);
+                    // With a threshold of 0.5 and a step of 0.1, a target landing in (0.4925,
+                    // 0.55] is moved to 0.4925, 1.5% past the threshold.
+                    if (before > threshold && _target > threshold * 0.985f && _target <= threshold * (1f + step))
+                    {
+                        _target = Mathf.Clamp(threshold * 0.985f, map.m_minZoom, map.m_maxZoom);
+                    }
+                }
+                if (wheel < 0f && hideFrom < 100f && Plugin.HideLabelsScale.Value != 0)
+                {
+                    float threshold = ZoomMath.ZoomAtLogPercent(hideFrom, map.m_minZoom, map.m_maxZoom);
+                    // The mirror case for zooming out: the target lands at 1.015 × threshold.
+                    if (before <= threshold && _target <= threshold * 1.015f && _target * (1f + step) > threshold)
+                    {
+                        _target = Mathf.Clamp(threshold * 1.015f, map.m_minZoom, map.m_maxZoom);
+                    }
+                }
+                _focus = false;
+                Anchor(map, player);
+            }
+
+            Suppress = true;
+            // The cap keeps one long frame from covering most of the ease at once.
+            float dt = Mathf.Min(Time.unscaledDeltaTime, MaxStep);
+            float tau = ZoomMath.Tau(Plugin.MapZoomDurationMs.Value);
+            Vector3 playerPos = player.transform.position;
+            bool zooming = !Mathf.Approximately(zoom, _target);
+            if (zooming)
+            {
+                map.LargeZoom = ZoomMath.Step(zoom, _target, dt, tau);
+                _written = map.LargeZoom;
+            }
+            RectTransform image = (RectTransform)map.m_mapImageLarge.transform;
+            bool dragging = DragView?.GetValue(map) is bool held && held;
+            // The anchor steers the view only while the zoom is still changing and the map is not
+            // being dragged.
+            if (_anchored && zooming && !dragging)
+            {
+                float mapSize = map.m_textureSize * map.m_pixelSize;
+                float x, z;
+                ZoomMath.CentreFor(_anchorWorldX, _anchorWorldZ, _anchorNormX, _anchorNormY, image.rect.width / image.rect.height, _written, mapSize, out x, out z);
+                // The half-extent of the view scales with zoom, so the allowed centre depends on
+                // the zoom just written.
+                ZoomMath.ClampToWorld(x, z, _written * mapSize * 0.5f, WorldEdge, out x, out z);
+                // The map offset is relative to the player, so the player's position is
+                // subtracted.
+                MapOffset.SetValue(map, new Vector3(x - playerPos.x, 0f, z - playerPos.z));
+            }
+            else if (_focus)
+            {
+                Vector3 offset = (Vector3)MapOffset.GetValue(map);
+                // Frame-rate independent: when dt equals tau, 63% of the remaining distance is
+                // covered. A tau of 0 or less jumps at once.
+                float blend = tau <= 0f ? 1f : 1f - Mathf.Exp(-dt / tau);
+                float dx = _focusX - (playerPos.x + offset.x);
+                float dz = _focusZ - (playerPos.z + offset.z);
+                // Within 1 world unit, and with the zoom done, the pan finishes exactly; until
+                // then _focus stays set.
+                if (dx * dx + dz * dz < 1f && !zooming)
+                {
+                    blend = 1f;
+                }
+                MapOffset.SetValue(map, new Vector3(offset.x + dx * blend, 0f, offset.z + dz * blend));
+                _focus = blend < 1f;
+            }
+
+            bool arrived = !zooming || Mathf.Approximately(_written, _target);
+            if (arrived)
+            {
+                _anchored = false;
+            }
+            Settled = !_focus && arrived;
+        }
+
+        /// <summary>
+        /// With smoothing off or a duration of 0, this jumps at once and resets the state.
+        /// Otherwise Tick pans and zooms over the following updates.
+        /// </summary>
+        internal static void FocusOn(Minimap map, Vector3 world, float zoom)
+        {
+            Player player = Player.m_localPlayer;
+            if (player == null || MapOffset == null)
+            {
+                return;
+            }
+            zoom = Mathf.Clamp(zoom, map.m_minZoom, map.m_maxZoom);
+            if (!Plugin.SmoothMapZoom.Value || Plugin.MapZoomDurationMs.Value <= 0)
+            {
+                map.LargeZoom = zoom;
+                MapOffset.SetValue(map, new Vector3(world.x - player.transform.position.x, 0f, world.z - player.transform.position.z));
+                Rest(map.LargeZoom);
+                return;
+            }
+            _target = zoom;
+            _anchored = false;
+            _focus = true;
+            _focusX = world.x;
+            _focusZ = world.z;
+        }
+
+        static void Rest(float zoom)
+        {
+            // Setting _written to the current zoom makes the next Tick's external-change check
+            // pass.
+            _target = _written = zoom;
+            _anchored = _focus = false;
+        }
+
+        static bool PrecisionHeld()
+        {
+            KeyCode key = Plugin.PrecisionZoomKey.Value.MainKey;
+            // A binding of LeftShift also accepts RightShift. None means the key never counts as
+            // held.
+            return key != KeyCode.None
+                && (ZInput.GetKey(key, false) || key == KeyCode.LeftShift && ZInput.GetKey(KeyCode.RightShift, false));
+        }
+
+        // Remembers the world point under the cursor, so zooming keeps it where it is.
+        static void Anchor(Minimap map, Player player)
+        {
+            // Cleared first, so any early return leaves the zoom without an anchor.
+            _anchored = false;
+            if (!Plugin.CursorCenteredZoom.Value || !ZInput.IsMouseActive() || DragView == null)
+            {
+                return;
+            }
+            RectTransform image = (RectTransform)map.m_mapImageLarge.transform;
+            Vector2 local;
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(image, (Vector2)ZInput.pointerPosition, null, out local))
+            {
+                return;
+            }
+            Vector2 norm = Rect.PointToNormalized(image.rect, local);
+            // A pointer outside the map image sets no anchor.
+            if (norm.x < 0f || norm.x > 1f || norm.y < 0f || norm.y > 1f)
+            {
+                return;
+            }
+            Vector3 offset = (Vector3)MapOffset.GetValue(map);
+            Vector3 playerPos = player.transform.position;
+            ZoomMath.WorldUnder(playerPos.x + offset.x, playerPos.z + offset.z, norm.x, norm.y, image.rect.width / image.rect.height,
+                map.LargeZoom, map.m_textureSize * map.m_pixelSize, out _anchorWorldX, out _anchorWorldZ);
+            ZoomMath.ClampPoint(_anchorWorldX, _anchorWorldZ, WorldEdge, out _anchorWorldX, out _anchorWorldZ);
+            _anchorNormX = norm.x;
+            _anchorNormY = norm.y;
+            _anchored = true;
+        }
+    }
+}
