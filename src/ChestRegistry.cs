@@ -18,6 +18,7 @@ namespace NormeNia
             Live.Add(container);
         }
 
+        // A new world; whatever was found is about the old one.
         public static void Clear() { Live.Clear(); Seen.Clear(); }
 
         // Yields the containers still alive, removing destroyed ones on the way.
@@ -25,6 +26,8 @@ namespace NormeNia
         {
             // Walking backwards keeps RemoveAt from shifting entries not yet visited, so the
             // newest containers come first.
+            // Walking backwards lets RemoveAt drop an entry without skipping the next; entries are
+            // dropped only as far as the caller enumerates.
             for (int i = Live.Count - 1; i >= 0; i--)
             {
                 // Unity's equality reports destroyed objects as null.

@@ -19,6 +19,10 @@ namespace NormeNia;
 /// </summary>
 internal static class ClusterBadge
 {
+    /// <summary>
+    /// Weakly keyed on the marker image, so a badge entry disappears with the marker and the
+    /// table never keeps markers alive.
+    /// </summary>
     private static readonly ConditionalWeakTable<Image, GameObject> Badges = new();
 
     /// <summary>
@@ -99,11 +103,13 @@ internal static class ClusterBadge
     {
         // Mixed clumps always take the teal tint. Otherwise 1–9 gets pale, 10–99 bronze and 100+
         // gold.
+        // Tinted by size so dense clusters stand out without reading the number.
         var tint = mixed
             ? new UnityEngine.Color(0.45f, 0.75f, 0.8f, 1f)   // mixed clump
             : count >= 100 ? IconGrid.SelectedGold : count >= 10 ? IconGrid.Bronze : new UnityEngine.Color(0.85f, 0.82f, 0.74f, 1f);
 
         var ring = badge.transform.Find("Ring").GetComponent<Image>();
+        // Assigned only on change so an unchanged badge isn't marked dirty every sync.
         if (ring.color != tint) ring.color = tint;
 
         var label = badge.GetComponentInChildren<TextMeshProUGUI>();
@@ -123,6 +129,9 @@ internal static class Patch_Cluster_LeftClick
 {
     private static readonly FieldInfo MapOffset = AccessTools.Field(typeof(Minimap), "m_mapOffset");
 
+    /// <summary>
+    /// Runs before other prefixes so a cluster click is handled here before anything else.
+    /// </summary>
     [HarmonyPriority(Priority.First)]
     static bool Prefix(Minimap __instance)
     {
@@ -153,6 +162,8 @@ internal static class Patch_Cluster_LeftClick
                 ClusterSpiderfy.Open(__instance, pin);
             else
                 ClusterInspector.Open(__instance, pin);
+            // Returning false skips the game's click handler, so a cluster click never places
+            // or edits a pin.
             return false;
         }
 
@@ -169,15 +180,29 @@ internal static class Patch_Cluster_LeftClick
 /// its own pick, so one more click picks a member. The fan is a positioning overlay; the members
 /// themselves stay where they are. It closes when the leader moves, the zoom changes, the map
 /// leaves large mode, or on a click off the picks.
+/// Members are taken from <see cref="Clusters"/> rather than recomputed, so
+/// what the minimap shows and what clicking the group expands to are the same.
 /// </summary>
 internal static class ClusterSpiderfy
 {
     private static GameObject? _root;
+    /// <summary>
+    /// Pooled objects stay parented under _root; each open reuses the first entries and hides
+    /// the rest, so Spread and Legs always grow together and keep the same length.
+    /// </summary>
     private static readonly List<GameObject> Spread = [];
     private static readonly List<GameObject> Legs = [];
+    /// <summary>
+    /// Only the spots of the current open, so a click elsewhere closes the spread while a click
+    /// on a spot reaches its button.
+    /// </summary>
     private static readonly List<RectTransform> Hit = [];
     private static readonly List<PinData> HitPin = [];
     private static IReadOnlyList<PinData>? _group;
+    /// <summary>
+    /// Null whenever the spread is closed; Tick also reads the open state from the root's
+    /// active flag.
+    /// </summary>
     private static PinData? _leader;
     private static Vector2 _centre;
     private static float _zoom;
@@ -186,6 +211,8 @@ internal static class ClusterSpiderfy
 
     /// <summary>Fan out only when the click action is Spiderfy and the clump has at most the
     /// configured number of members.</summary>
+    /// <summary>Spiderfying a cluster of forty pins would blot out the whole map,
+    /// so groups larger than the configured limit are not spread.</summary>
     public static bool Wants(int members) => Plugin.ClusterClickAction.Value == ClusterClick.Spiderfy
         && Plugin.SpiderfyMaxPins.Value >= members;
 
@@ -193,12 +220,17 @@ internal static class ClusterSpiderfy
     /// Spread the clump open around its leader: each member on its own pick, joined by a leg to
     /// its own spot. A pick closes the fan and focuses that member.
     /// </summary>
+    /// <summary>Spiders the group out round its leader so the pins behind can
+    /// be reached. Does nothing when the pin is not part of a group or has no
+    /// icon.</summary>
     public static void Open(Minimap map, PinData leader)
     {
         var group = Clusters.GroupOf(leader);
         var seed = leader?.m_iconElement;
         if (group is null || seed == null) return;
 
+        // Hides the previous spread and clears its leader before this one is laid out, so only
+        // one group is ever open.
         Close();
 
         var layer = seed.transform.parent;
@@ -217,6 +249,8 @@ internal static class ClusterSpiderfy
         _root.transform.SetAsLastSibling();
         _leader = leader;
         _zoom = map.LargeZoom;
+        // Saved so Tick can tell when the leader has moved away from where the ring was laid
+        // out.
         _centre = ((RectTransform)seed.transform).localPosition;
         Hit.Clear();
         HitPin.Clear();
@@ -236,6 +270,7 @@ internal static class ClusterSpiderfy
             var spot = _centre + new Vector2(Mathf.Cos(a), Mathf.Sin(a)) * radius;
 
             // Each member's own position: its icon's spot minus the clump shift.
+            // A member without an icon has its leg drawn back to the centre.
             var icon = pin.m_iconElement != null ? (Vector2)pin.m_iconElement.rectTransform.localPosition - Clusters.ShiftOf(pin) : _centre;
 
             var leg = Get(Legs, "Leg", i, typeof(Image));   // first, so it paints under every pin
@@ -249,6 +284,7 @@ internal static class ClusterSpiderfy
             leg.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(d.y, d.x) * Mathf.Rad2Deg);
             var line = leg.GetComponent<Image>();
             line.color = new Color(0.78f, 0.58f, 0.32f, 0.8f);
+            // Legs never take clicks, so they cannot hide a spot under them.
             line.raycastTarget = false;
 
             var pick = Get(Spread, "Pin", i, typeof(Image), typeof(Button));
@@ -262,6 +298,8 @@ internal static class ClusterSpiderfy
             disc.color = new Color(0.07f, 0.06f, 0.05f, 0.92f);
             disc.raycastTarget = true;
 
+            // The icon child is built once per pooled spot and then only has its sprite and
+            // colour replaced.
             var icn = pick.Find("Icon");
             if (icn == null)
             {
@@ -302,6 +340,7 @@ internal static class ClusterSpiderfy
         for (var i = 0; i < group.Count; i++) Legs[i].transform.SetAsLastSibling();
         for (var i = 0; i < group.Count; i++) Spread[i].transform.SetAsLastSibling();
 
+        // The popup and the spread are not shown together.
         ClusterPopup.Hide();
     }
 
@@ -325,6 +364,8 @@ internal static class ClusterSpiderfy
         // and 0.101 closes it. A lost icon also closes it.
         if (icon == null || ((Vector2)((RectTransform)icon.transform).localPosition - _centre).sqrMagnitude > 4f || Mathf.Abs(map.LargeZoom / _zoom - 1) > .005f)
             Close();
+        // Only a fresh press outside every spot closes it; presses on a spot are left to its
+        // button.
         else if (ZInput.GetMouseButtonDown(0) && !Over())
             Close();
     }
@@ -358,6 +399,8 @@ internal static class ClusterSpiderfy
     }
 
     /// <summary>Leg and pick objects are pooled separately and created with the given components.</summary>
+    /// <summary>Keeps objects between opens so another one does not have to be
+    /// built for this.</summary>
     private static RectTransform Get(List<GameObject> pool, string name, int i, params Type[] parts)
     {
         // Open asks for indices 0..n-1 in order and sets _root beforehand, so the pool grows

@@ -9,17 +9,23 @@ namespace NormeNia
     /// Clusters our own indexed pins that pile up on the large map, so several pins close together
     /// become one icon saying how many pins are there and of what kinds, read off on hover. The world's
     /// pins, temporary ones and those placed by others are never touched.
+    /// On-screen pin clustering. Dense regions show one pin plus a count; clicking it zooms in,
+    /// opens the inspector, or spreads the members out, depending on the cluster click action.
     /// </summary>
     internal static class Clusters
     {
         /// <summary>
         /// A cluster needs this many pins in range, counting pins rather than their merged counts.
+        /// Also applied per bucket: a kind with fewer eligible pins is skipped outright.
         /// </summary>
         private const int MinimumPins = 3;
         /// <summary>
         /// In icon widths. The radius used is 2^level times this, so level 5 gives 35.2 m.
         /// </summary>
         private const float RadiusInIcons = 1.1f;       // pins that close together are one cluster
+        /// <summary>
+        /// Never read in the code shown; the band switch below uses its own 0.67 margin.
+        /// </summary>
         private const float HysteresisSteps = 0.17f;
 
         private static readonly Dictionary<Minimap.PinData, int> Leaders = new Dictionary<Minimap.PinData, int>();
@@ -143,6 +149,9 @@ namespace NormeNia
         }
 
         /// <summary>Decides, for the frame being drawn, which pins stand for others and which get left be.</summary>
+        /// <remarks>
+        /// Rebuilds the cluster map only when the zoom level or the pin set changes.
+        /// </remarks>
         public static void Measure(List<Minimap.PinData> pins)
         {
             var map = Minimap.instance;
@@ -160,6 +169,8 @@ namespace NormeNia
             var metres = Crowding.IconMetres(map);
             // A non-positive icon size keeps the previous grouping as it is.
             if (metres <= 0f) return;
+            // Zoom is measured in powers of two of metres per icon; for example 96 m per icon
+            // gives log2 ≈ 6.58, so level 7.
             // octaves with hysteresis either side of a boundary, or zooming spends its time rebuilding
             var exact = Mathf.Log(metres, 2f);
             // The level changes only when log2 of the icon size is more than 0.67 from it. At
@@ -179,6 +190,11 @@ namespace NormeNia
             foreach (var pin in Members) Crowding.MarkNotDrawn(pin);
         }
 
+        /// <summary>
+        /// Hashes everything that can change which pins cluster: settings, zoom level, and per pin
+        /// its identity, rounded XZ position, type, name, owner and eligibility flags. A change the
+        /// hash misses leaves stale clusters until something else changes.
+        /// </summary>
         private static int Signature(List<Minimap.PinData> pins)
         {
             // Integer overflow in this hash wraps around without error.
@@ -229,16 +245,21 @@ namespace NormeNia
             var byType = new Dictionary<int, List<Minimap.PinData>>();
             foreach (var pin in pins)
             {
+                // m_worldSize: area pins; m_ownerID: another player's shared pin; m_checked: a crossed-out pin.
                 if (pin == null || Crowding.OutOfSight(pin) || pin.m_worldSize > 0f || pin.m_ownerID != 0L ||
                     pin.m_checked || pin.m_type == Minimap.PinType.Ping || pin.m_type == Minimap.PinType.Bed ||
                     pin.m_type == Minimap.PinType.Death) continue;
                 if (!IncludeAll && !PinRecord.IsIndexedOurs(pin)) continue;
+                // filter matches stay visible on their own
                 if (PinFilter.Active && PinFilter.Matches(pin.m_name)) continue;    // a filtered hide leaves it out
 
                 // one category clusters apart
                 var tier = mixed && !IncludeAll ? PriorityZoom.TierOfKey(PinRecord.KeyOfIndexed(pin)) : 0;
                 // With mixed clusters, a pin with a tier above zero groups with others of that
                 // tier whatever their type; every other pin groups by its type.
+                // With mixed clusters on, pins are bucketed by priority tier, stored as negative
+                // keys so they cannot collide with pin type values; otherwise each pin type is its
+                // own bucket.
                 var group = tier > 0 ? -tier : (int)pin.m_type;
                 List<Minimap.PinData> list;
                 if (!byType.TryGetValue(group, out list)) byType[group] = list = new List<Minimap.PinData>();
@@ -249,6 +270,7 @@ namespace NormeNia
                 if (list.Count < MinimumPins) continue;
                 // the pin list itself changes order with the camera -- sort so the nearest-first walk is deterministic
                 list.Sort((a, b) => a.m_pos.x != b.m_pos.x ? a.m_pos.x.CompareTo(b.m_pos.x) : a.m_pos.z.CompareTo(b.m_pos.z));
+                // Grid hash turns an all-pairs scan into localised candidate checks.
                 // Cells are one radius wide, so the 3x3 block of cells around a pin holds every
                 // pin within the radius.
                 var cells = new Dictionary<long, List<int>>();
@@ -312,6 +334,7 @@ namespace NormeNia
             }
         }
 
+        /// <summary>Grid cell of a position on the XZ plane.</summary>
         private static long CellKey(Vector3 pos, float cell)
         {
             // Flooring puts negative coordinates in the right cell, so -0.5 falls in cell -1, not

@@ -10,6 +10,12 @@ using UnityEngine.UI;
 namespace NormeNia
 {
     /// <summary>A colour wheel and brightness slider, laid side by side so the menu stays short.
+    /// The colour wheel used when tinting a pin.
+    ///
+    /// A conic hue wheel, the black-to-colour brightness bar, five recents
+    /// remembered between sessions, and the "ORIGINAL" tile for no tint. Builds its
+    /// own textures and sprites rather than asking Valheim for one it was not
+    /// guaranteed to have.
     ///
     /// The wheel gives hue and saturation. The slider gives brightness, because the wheel's rim
     /// is already the strongest hue and cannot be made darker than that. The slider's fill is
@@ -80,6 +86,8 @@ namespace NormeNia
         public void Show(int code)
         {
             // Zero is the code for "no colour". The Original button reports it too.
+            // Code 0 leaves the last hue, saturation and value in place, so the wheel reopens
+            // where it was but with no mark.
             _has = code != 0;
             if (_has) Color.RGBToHSV(PinStyles.FromCode(code), out _h, out _s, out _v);
             Refresh();
@@ -98,6 +106,8 @@ namespace NormeNia
         private void Refresh()
         {
             // Hue runs round the rim, saturation outwards.
+            // Uses the same angle convention as the texture and WheelInput, so the mark lands on
+            // the pixel that was clicked.
             float a = _h * Mathf.PI * 2f, dist = _s * (WheelSize * 0.5f);
             // The mark is anchored at the wheel's centre. For example, hue 0.25 points straight
             // up, and saturation 0.5 puts the mark 30 units out on the 60-unit radius.
@@ -221,6 +231,8 @@ namespace NormeNia
         private static string RecentPath => Path.Combine(Paths.ConfigPath, "carturpins_recent_colours.txt");
 
         /// <summary>Records a colour so the menu can offer it back.</summary>
+        /// <summary>Puts a colour at the front of the recent ones, newest first, and
+        /// saves them as RGB.</summary>
         public static void Remember(int code)
         {
             // Zero means the original colour and is never recorded.
@@ -233,8 +245,10 @@ namespace NormeNia
             _ = Recent;
             // Colours are compared as 8-bit hex, so any that round to the same value count as one.
             // The match is moved to the front.
+            // Compared as RGB hex, so colours that differ only in alpha count as one entry.
             RecentList.RemoveAll(x => ColorUtility.ToHtmlStringRGB(x) == ColorUtility.ToHtmlStringRGB(c));
             RecentList.Insert(0, c);
+            // Keeps the newest five; the oldest falls off the end.
             while (RecentList.Count > Recents) RecentList.RemoveAt(RecentList.Count - 1);
             try
             {
@@ -270,6 +284,7 @@ namespace NormeNia
                     // capped at 1 past the rim. Value stays at 1, and Refresh darkens the wheel by
                     // tint instead.
                     Color c = Color.HSVToRGB((Mathf.Atan2(ny, nx) / (Mathf.PI * 2f) + 1f) % 1f, Mathf.Min(dist, 1f), 1f);
+                    // Soften the outer edge so the disc does not look cut out.
                     // Alpha is (1 - dist) × 32: opaque inside, fading to zero over the last two
                     // pixels of the 64-pixel radius. The clamp turns the negative values outside
                     // the rim into 0.
@@ -296,8 +311,11 @@ namespace NormeNia
 
             // ----- brightness, and the preview -------------------------------------
             float y = -2f;
+            // What would be applied now.
             _preview = Box(root, "Preview", new Vector2(RightX, y), new Vector2(RightWidth, 24f), new Color(1, 1, 1, 0.12f));
             _previewText = LabelOn(_preview.transform, 13f, TextAlignmentOptions.Center);
+            // Each step down leaves room for the row above plus its gap, since all rows hang from
+            // the top edge.
             y -= 32f;
 
             LabelAt(root, "BRIGHTNESS", new Vector2(RightX, y), 9f);
@@ -367,6 +385,7 @@ namespace NormeNia
             keep.onClick.AddListener(() => { _has = false; Refresh(); _onPick?.Invoke(0); });
             original.gameObject.AddComponent<CellHover>().Bind(null);
 
+            // Lays out the marks and recents once before the first Show.
             // Runs last, because Refresh uses every image and the bar texture created above.
             Refresh();
         }

@@ -10,6 +10,12 @@ using UnityEngine;
 
 namespace NormeNia
 {
+    // Shows the settings' descriptions in the chosen language. Each setting keeps one permanent
+    // internal key in the .cfg value column (what the mod reads); the text above it - the
+    // description and, in Configuration Manager, the label - comes from the language's
+    // settings texts when a translation of them exists. Changing Language switches the text.
+    // The actual description lives in a BackingField that BepInEx and Configuration Manager read
+    // on every scan, so replacing it here is what drives both the .cfg and the settings window.
     /// <summary>
     /// Wording and behaviour of the in-game settings, on top of what BepInEx creates.
     ///
@@ -148,6 +154,8 @@ namespace NormeNia
                     if (tag is ConfigurationManagerAttributes column) changedAttributes.Add(extra = column.Copy());
                     else changedAttributes.Add(tag);
                 }
+                // Without existing attributes, a new one is needed to carry the translated
+                // label.
                 if (extra == null) changedAttributes.Add(extra = new ConfigurationManagerAttributes());
                 if (offered != null)
                 {
@@ -159,6 +167,8 @@ namespace NormeNia
                 // A drawer already on the setting is kept.
                 if (choices && extra.CustomDrawer == null) extra.CustomDrawer = ChoiceDrawer.Draw;
                 if (entry.Description.Description != tip) changed++;
+                // The acceptable values are kept, so a translated setting keeps its allowed range.
+                // With only a label translated, the original description stays.
                 DescriptionField.SetValue(entry, new ConfigDescription(tip, english.AcceptableValues, changedAttributes.ToArray()));
             }
 
@@ -190,6 +200,7 @@ namespace NormeNia
                 HashSet<string> sections = new HashSet<string>();
                 foreach (ConfigDefinition defn in config.Keys)
                 {
+                    // Offers the untranslated description even after Apply has replaced it.
                     // Without an earlier Apply the current description is used, which is then
                     // still the author's.
                     if (!Original.TryGetValue(config[defn], out ConfigDescription english)) english = config[defn].Description;
@@ -206,11 +217,15 @@ namespace NormeNia
                                 added.AppendLine("val." + defn.Key + "." + word + "=" + word);
                     // Name and description are added as a pair, so an existing .desc line means
                     // both are there.
+                    // Contains also matches commented-out keys, so a key is never appended twice.
+                    // Empty descriptions are not offered.
                     if (template.Contains("cfg." + defn.Key + ".desc=") || string.IsNullOrEmpty(english.Description)) continue;
                     added.AppendLine("cfg." + defn.Key + ".name=" + defn.Key);
                     // Line breaks are flattened because each template entry is one line.
                     added.AppendLine("cfg." + defn.Key + ".desc=" + english.Description.Replace("\r", "").Replace("\n", " "));
                 }
+                // The leading newline keeps the header off the last line when the file has no
+                // trailing newline.
                 if (added.Length > 0)
                     File.AppendAllText(path, "\n# Settings text. cfg.<Key>.plain is the one sentence shown first when a setting is hovered; .desc is the long\n# description in the .cfg and the mod manager; .name is the label Configuration Manager (F1) shows. cat.<Page> titles a page:\n# keep its number so the pages stay in order. val.<Key>.<Value> names a choice; what is saved stays the English value.\n# The key in the .cfg file itself cannot be renamed.\n" + added, new UTF8Encoding(false));
             }

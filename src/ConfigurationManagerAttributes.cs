@@ -5,6 +5,12 @@ using UnityEngine;
 
 namespace NormeNia
 {
+    /// <summary>
+    /// Minimal stand-in for the parts of ConfigurationManager's ConfigurationManagerAttributes
+    /// class that this mod uses. ConfigurationManager reads these public fields by name via
+    /// reflection, so only the field names need to agree; no ConfigurationManager assembly is
+    /// required next to this mod.
+    /// </summary>
     internal sealed class ConfigurationManagerAttributes
     {
         public bool? Browsable;

@@ -9,9 +9,15 @@ namespace NormeNia
 {
     // Smooth map zoom: the prefix moves the zoom part of the way to where the wheel put it, and
     // the finalizer clears the flag however the update ended.
+    /// <summary>
+    /// This prefix runs before UpdateMap each frame, so the base reads the zoom and offset set
+    /// here.
+    /// </summary>
     [HarmonyPatch(typeof(Minimap), "UpdateMap")]
     internal static class Patch_Minimap_UpdateMap
     {
+        // Log once; it would otherwise repeat every frame, for as long as the
+        // game runs.
         static bool _warned;
 
         static void Prefix(Minimap __instance, Player player, bool takeInput)

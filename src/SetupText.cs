@@ -16,6 +16,9 @@ namespace NormeNia
         /// <summary>
         /// Builds keys like "carturpins_desc_" + Translations.Key("Copper"). For enum parts
         /// ToString gives the member name, so PinCategory.Ore becomes "Ore". A null part throws.
+        /// Keys are built from the kind, a prefix and the part's text run through Translations.Key,
+        /// so a rename of an enum member or a kind string changes the key and orphans any
+        /// translation stored under the old one.
         /// </summary>
         static string Key(string kind, object part)
         {
@@ -67,6 +70,8 @@ namespace NormeNia
         /// </summary>
         public static string KindName(string kind)
         {
+            // What the Map kinds button puts in front of a row. Plugin names are in English,
+            // so English must not be translated nor have its casing broken.
             if (kind != "Giant Armor")
             {
                 return Labels.Localize(Translations.Token(kind));
@@ -117,6 +122,8 @@ namespace NormeNia
 
         public static string ForCategory(PinCategory category, string configText)
         {
+            // The key is the category's, not the text's, so a translation stored for it replaces
+            // whatever sentence the config currently holds.
             string sentence = FirstSentence(configText);
             if (sentence.Length == 0)
             {
@@ -137,6 +144,9 @@ namespace NormeNia
             {
                 return "";
             }
+            // Only a full stop followed by a space counts as a sentence end, so a full stop at the
+            // very end, or one followed by a line break, leaves the text whole. "Pins for ore. Off
+            // by default." gives "Pins for ore."; an index of zero is treated as no end at all.
             int end = configText.IndexOf(". ");
             if (end <= 0)
             {
@@ -146,6 +156,10 @@ namespace NormeNia
         }
 
         // One entry per pin kind.
+        /// <summary>
+        /// The keys must match the kind strings the plugin uses, spaces and casing included, since
+        /// they are looked up by exact string.
+        /// </summary>
         static readonly Dictionary<string, string> Kinds = new Dictionary<string, string>
         {
             { "Copper",          "Copper deposits. Copper and tin smelt into bronze, the first metal you need." },
@@ -206,6 +220,9 @@ namespace NormeNia
         };
 
         // Row labels in English; the translation keys are made from the category or group.
+        /// <summary>
+        /// Every category passed to RowName must have an entry here.
+        /// </summary>
         static readonly Dictionary<PinCategory, string> RowNames = new Dictionary<PinCategory, string>
         {
             { PinCategory.Chest,         "Chests" },
