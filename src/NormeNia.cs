@@ -124,7 +124,8 @@ namespace NormeNia
                 return;
             }
 
-            // Under `HandPlacedOnly` only the pins this player placed by hand are held back.
+            // Under `HandPlacedOnly` only the auto pins (PinRecord's own) are held back; hand-placed
+            // pins are shared.
             HashSet<Minimap.PinData> own = Plugin.PinSharing.Value == Plugin.PinSharingMode.HandPlacedOnly
                 ? PinRecord.OwnPins(__instance) : null;
 
@@ -299,8 +300,10 @@ namespace NormeNia
 
             Crowding.Measure(pins);
             Clusters.Measure(pins);
+            Clusters.Place(__instance, pins);
             LabelTemplates.Apply(pins);
             LabelCrowding.Apply(pins);
+            PinHover.Find(__instance, pins);
 
             Minimap.PinType looted = PinPlacer.LootedChestType();
             foreach (Minimap.PinData pin in pins)
@@ -310,6 +313,8 @@ namespace NormeNia
                     continue;
                 }
 
+                ClusterBadge.Sync(pin);
+                pin.m_iconElement.transform.localScale = Vector3.one * PinHover.ScaleFor(pin);
                 PinStyles.Style style = PinStyles.For(pin.m_pos);
                 // Filtered-out pins go to alpha 0.15 and skip the tinting and looted dimming
                 // below.

@@ -1,237 +1,217 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Reflection;
 using BepInEx;
 using BepInEx.Configuration;
 using HarmonyLib;
-using TMPro;
 using UnityEngine;
-using UnityEngine.UI;
 
 namespace NormeNia
 {
     /// <summary>
-    /// When pins have been grouped, opening one puts the rest round it so the
-    /// individual pins can be chosen.
-    ///
-    /// Members are taken from <see cref="Clusters"/> rather than recomputed, so
-    /// what the minimap shows and what clicking the group expands to are the same.
-    /// The spread closes when the leader moves or the zoom changes.
+    /// The plug-in the loader starts: binds every setting the other classes read, words them
+    /// in the game's language and applies the Harmony patches.
     /// </summary>
-    internal static class ClusterSpiderfy
+    [BepInPlugin(Guid, "Carturpins", "1.0.0")]
+    public class Plugin : BaseUnityPlugin
     {
-        /// <summary>
-        /// Pooled objects stay parented under _root; each open reuses the first entries and hides
-        /// the rest, so Spread and Legs always grow together and keep the same length.
-        /// </summary>
-        private static readonly List<GameObject> Spread = new List<GameObject>();
-        private static readonly List<GameObject> Legs = new List<GameObject>();
-        /// <summary>
-        /// Only the spots of the current open, so a click elsewhere closes the spread while a click
-        /// on a spot reaches its button.
-        /// </summary>
-        private static readonly List<RectTransform> Hit = new List<RectTransform>();
-        private static GameObject _root;
-        /// <summary>
-        /// Null whenever the spread is closed; Tick also reads the open state from the root's
-        /// active flag.
-        /// </summary>
-        private static Minimap.PinData _leader;
-        private static Vector2 _centre;
-        private static float _zoom;
+        public const string Guid = "lanrorio.carturpins";
 
-        public static bool IsOpen => _root != null && _root.activeSelf;
+        /// <summary>Who may see our pins at a cartography table. Off is the older name of Everything.</summary>
+        internal enum PinSharingMode { Everything, HandPlacedOnly, Nothing, Off = Everything }
 
-        /// <summary>Spiderfying a cluster of forty pins would blot out the whole map,
-        /// so groups larger than the configured limit are not spread.</summary>
-        public static bool Wants(int members)
+        /// <summary>The page of one category: its master switch and the icon its pins fall back to.</summary>
+        internal sealed class CategorySettings
         {
-            // A group exactly at the configured limit is still spread.
-            return Plugin.EnableClusterSpiderfy.Value && members <= Plugin.SpiderfyMaxPins.Value;
+            public ConfigEntry<bool> Enabled;
+            public ConfigEntry<PinIcon> IconIndex;
         }
 
-        /// <summary>Spiders the group out round its leader so the pins behind can
-        /// be reached. Does nothing when the pin is not part of a group or has no
-        /// icon.</summary>
-        public static void Open(Minimap map, Minimap.PinData leader)
+        internal static BepInEx.Logging.ManualLogSource Log;
+
+        internal static ConfigEntry<bool> OpenSetup, NewDefaultColours, MergeRepeatedPins, SmoothMapZoom, CursorCenteredZoom,
+            ClusterPins, MixedCategoryClusters, MapPicker;
+        internal static ConfigEntry<DeleteConfirm> ConfirmDelete;
+        internal static ConfigEntry<PinSharingMode> PinSharing;
+        internal static ConfigEntry<string> HiddenPins;
+        internal static ConfigEntry<int> HidePinsBeyond, MapZoomStepPercent, MapZoomDurationMs, PrecisionZoomPercent,
+            SpiderfyMaxPins, HideLabelsScale, HideLabelsFromZoom;
+        internal static ConfigEntry<float> MapPickerRight, MapPickerBottom;
+        internal static ConfigEntry<KeyboardShortcut> PrecisionZoomKey, HidePinsKey, HideLabelsKey, SetupKey;
+        internal static ConfigEntry<ClusterClick> ClusterClickAction;
+        internal static ConfigEntry<PinIcon> LootedIcon;
+
+        private static readonly Dictionary<PinCategory, CategorySettings> Categories = new Dictionary<PinCategory, CategorySettings>();
+        // Keyed "Category/kind": one kind may stand in two tables, each with its own switch.
+        private static readonly Dictionary<string, ConfigEntry<bool>> KindSwitches = new Dictionary<string, ConfigEntry<bool>>();
+        private static readonly Dictionary<string, ConfigEntry<PinIcon>> KindIcons = new Dictionary<string, ConfigEntry<PinIcon>>();
+        private static readonly Dictionary<PickableGroup, ConfigEntry<bool>> GroupSwitches = new Dictionary<PickableGroup, ConfigEntry<bool>>();
+        private static readonly Dictionary<PickableGroup, ConfigEntry<PinIcon>> GroupIcons = new Dictionary<PickableGroup, ConfigEntry<PinIcon>>();
+        private static readonly Dictionary<string, ConfigEntry<string>> Colours = new Dictionary<string, ConfigEntry<string>>();
+        private static readonly Dictionary<string, ConfigEntry<int>> Opacities = new Dictionary<string, ConfigEntry<int>>();
+
+        // Per category, in PinCategory order: the icon its pins use, and what its switch pins.
+        private static readonly PinIcon[] CategoryIcons =
         {
-            IReadOnlyList<Minimap.PinData> group = Clusters.GroupOf(leader);
-            Image icon = leader?.m_iconElement;
-            if (group == null || icon == null) { return; }
+            PinIcon.OreGeneric, PinIcon.PlantBlueberry, PinIcon.DungeonStairs, PinIcon.UtilCampfire, PinIcon.UtilBossAltar,
+            PinIcon.UtilWarning, PinIcon.PoiStoneTower, PinIcon.SpawnerPentagram, PinIcon.UtilCoins, PinIcon.UtilChest,
+            PinIcon.UtilBeehive, PinIcon.PoiRunestone, PinIcon.UtilQuestion, PinIcon.PoiLeviathan, PinIcon.PoiYggRoot,
+            PinIcon.PoiMaypole, PinIcon.UtilBaseBed, PinIcon.PoiPortal
+        };
+        private static readonly string[] CategoryText =
+        {
+            "Ore deposits and other things worth mining.", "Plants and items you can pick up.", "Dungeon entrances.",
+            "Camps, villages and fortresses.", "Boss altars, where bosses are summoned.", "Minibosses.", "Landmarks on the surface.",
+            "Creature spawners.", "Traders.", "Chests out in the world.", "Wild beehives, for honey and queen bees.",
+            "Runestones with lore to read.", "Lore stones.", "Leviathans, the great sea creatures you can mine.",
+            "Wisp fountains in the Mistlands.", "The maypole.", "Your bed: one pin where you wake up.", "Your portals, named with their tag."
+        };
+        // Per pickable group: the switch's key and its icon.
+        private static readonly string[] GroupKeys = { "HighValue", "BerriesAndMushrooms", "CropsAndHerbs", "BranchesStonesFlint", "Unrecognised" };
+        private static readonly PinIcon[] GroupIconDefaults =
+            { PinIcon.OreSurtlingCore, PinIcon.PlantRaspberry, PinIcon.PlantCarrot, PinIcon.ResourceBranch, PinIcon.UtilQuestion };
 
-            // Hides the previous spread and clears its leader before this one is laid out, so only
-            // one group is ever open.
-            Close();
+        private void Awake()
+        {
+            Log = Logger;
+            // Saved once at the end, not once per bind.
+            Config.SaveOnConfigSet = false;
 
-            Transform panel = icon.transform.parent;
-            // The pins live under the map panel's transform; if the icon now sits under another
-            // panel, the old root and every pooled child are destroyed together, so the pools must
-            // be emptied to match.
-            if (_root == null || _root.transform.parent != panel)
+            OpenSetup = Bind("01 General", "OpenSetup", false, "A button; it works while you are in a world.");
+            ConfirmDelete = Bind("01 General", "ConfirmDelete", DeleteConfirm.AutoPinsOnly,
+                "AutoPinsOnly asks for a second right-click within 2 seconds before an auto pin is deleted, All asks for every pin, Off deletes at once. Ctrl+Z on the large map brings the last deleted pins back.");
+            PinSharing = Bind("01 General", "PinSharing", PinSharingMode.Everything,
+                "Everything shares all your pins, as the game does; HandPlacedOnly keeps the auto pins to yourself; Nothing shares none of your pins. Off is the same as Everything.");
+            NewDefaultColours = Bind("01 General", "NewDefaultColours", true, "New auto pins take their kind's colour and opacity (the Kind Colours and Kind Opacity pages).");
+            HiddenPins = Bind("01 General", "HiddenPins", "", "Pin names, separated by commas.");
+            HidePinsBeyond = Bind("01 General", "HidePinsBeyond", 0, "In metres.", new AcceptableValueRange<int>(0, 20000));
+            MergeRepeatedPins = Bind("01 General", "MergeRepeatedPins", true, "Pins of one name within 5 m of each other are drawn as one, named with how many there are.");
+
+            SmoothMapZoom = Bind("02 Map Zoom", "SmoothMapZoom", true, "Off gives the game's own wheel zoom back.");
+            MapZoomStepPercent = Bind("02 Map Zoom", "MapZoomStepPercent", 20, "Percent of the zoom per wheel notch.", new AcceptableValueRange<int>(5, 100));
+            MapZoomDurationMs = Bind("02 Map Zoom", "MapZoomDurationMs", 150, "0 jumps at once.", new AcceptableValueRange<int>(0, 1000));
+            PrecisionZoomPercent = Bind("02 Map Zoom", "PrecisionZoomPercent", 5, "Percent of the zoom per wheel notch.", new AcceptableValueRange<int>(1, 50));
+            PrecisionZoomKey = Bind("02 Map Zoom", "PrecisionZoomKey", new KeyboardShortcut(KeyCode.LeftShift), "LeftShift also accepts RightShift.");
+            CursorCenteredZoom = Bind("02 Map Zoom", "CursorCenteredZoom", true, "The point under the pointer stays where it is while the map zooms.");
+
+            ClusterPins = Bind("03 Clusters", "ClusterPins", true, "Three or more auto pins of one kind close together become one pin with a count.");
+            ClusterClickAction = Bind("03 Clusters", "ClusterClickAction", ClusterClick.Zoom,
+                "Zoom zooms in on the group, Inspector lists its pins, Spiderfy fans them out round it. Shift+click keeps the game's own click.");
+            SpiderfyMaxPins = Bind("03 Clusters", "SpiderfyMaxPins", 12, "Bigger groups open the list instead.", new AcceptableValueRange<int>(2, 50));
+            MixedCategoryClusters = Bind("03 Clusters", "MixedCategoryClusters", false, "Groups then form by how much the pins are worth the walk, not by kind.");
+
+            HideLabelsScale = Bind("04 Labels", "LabelScale", 100, "In percent; 0 shows no labels.", new AcceptableValueRange<int>(0, 200));
+            HideLabelsFromZoom = Bind("04 Labels", "HideLabelsFromZoom", 60, "Percent of the zoom range; 100 never hides them.", new AcceptableValueRange<int>(0, 100));
+
+            HidePinsKey = Bind("05 Keys", "HidePinsKey", new KeyboardShortcut(KeyCode.H), "");
+            HideLabelsKey = Bind("05 Keys", "HideLabelsKey", new KeyboardShortcut(KeyCode.L), "");
+            SetupKey = Bind("05 Keys", "SetupKey", new KeyboardShortcut(KeyCode.P), "");
+
+            MapPicker = Bind("06 Icon Picker", "MapPicker", true, "Choose an icon for your next pin; Shift+click a pin to give it that icon.");
+            MapPickerRight = Bind("06 Icon Picker", "MapPickerRight", 20f, "In pixels; dragging the panel sets it.");
+            MapPickerBottom = Bind("06 Icon Picker", "MapPickerBottom", 120f, "In pixels; dragging the panel sets it.");
+
+            // One page per category, numbered from 10 so the general pages come first.
+            foreach (PinCategory category in Enum.GetValues(typeof(PinCategory)))
             {
-                if (_root != null) { UnityEngine.Object.Destroy(_root); }
-                _root = new GameObject("LanrorioPins_Spiderfy", typeof(RectTransform));
-                _root.transform.SetParent(panel, false);
-                Spread.Clear();
-                Legs.Clear();
-            }
-            _root.SetActive(true);
-            // Last sibling draws the spread above the map's own pins.
-            _root.transform.SetAsLastSibling();
-
-            _leader = leader;
-            _zoom = map.LargeZoom;
-            // Saved so Tick can tell when the leader has moved away from where the ring was laid
-            // out.
-            _centre = icon.rectTransform.localPosition;
-            Hit.Clear();
-            // On-screen pin width, for example a 32 wide icon at scale 1 gives 32.
-            float pin = icon.rectTransform.rect.width * icon.rectTransform.localScale.x;
-
-            // The ring must be large enough to fit the whole group.
-            float radius = Mathf.Max(pin * 2.4f, group.Count * pin * 1.6f / (Mathf.PI * 2f));
-            for (int i = 0; i < group.Count; i++)
-            {
-                Minimap.PinData pinData = group[i];
-                // Starts at −90°, straight below the centre in UI space, and steps
-                // counter-clockwise by 360° / count.
-                float angle = (Mathf.PI * 2f) * i / group.Count - Mathf.PI / 2f;
-                Vector2 at = _centre + new Vector2(Mathf.Cos(angle), Mathf.Sin(angle)) * radius;
-                // A member without an icon has its leg drawn back to the centre.
-                Vector2 actual = pinData.m_iconElement != null ? (Vector2)pinData.m_iconElement.rectTransform.localPosition : _centre;
-
-                RectTransform line = Get(Legs, "Leg", i, typeof(Image));
-                Vector2 span = actual - at;
-                line.anchorMin = line.anchorMax = new Vector2(0.5f, 0.5f);
-                // Left-edge pivot: the leg grows from the ring slot towards the member's real
-                // position, and its length is the span's magnitude.
-                line.pivot = new Vector2(0f, 0.5f);
-                line.localPosition = at;
-                line.sizeDelta = new Vector2(span.magnitude, 2f);
-                line.localRotation = Quaternion.Euler(0f, 0f, Mathf.Atan2(span.y, span.x) * Mathf.Rad2Deg);
-                Image leg = line.GetComponent<Image>();
-                leg.color = new Color(0.78f, 0.58f, 0.32f, 0.8f);
-                // Legs never take clicks, so they cannot hide a spot under them.
-                leg.raycastTarget = false;
-
-                RectTransform spot = Get(Spread, "Pin", i, typeof(Image), typeof(Button));
-                spot.anchorMin = spot.anchorMax = new Vector2(0.5f, 0.5f);
-                spot.pivot = new Vector2(0.5f, 0.5f);
-                spot.localPosition = at;
-                spot.localScale = Vector3.one;
-                spot.sizeDelta = new Vector2(pin * 1.4f, pin * 1.4f);
-                Image disc = spot.GetComponent<Image>();
-                disc.sprite = IconGrid.Disc();
-                disc.color = new Color(0.07f, 0.06f, 0.05f, 0.92f);
-                disc.raycastTarget = true;
-
-                // The icon child is built once per pooled spot and then only has its sprite and
-                // colour replaced.
-                Transform content = spot.Find("Icon");
-                if (content == null)
+                string page = Page(10 + (int)category, category.ToString());
+                Categories[category] = new CategorySettings
                 {
-                    GameObject iconGo = new GameObject("Icon", typeof(RectTransform), typeof(Image));
-                    iconGo.transform.SetParent(spot, false);
-                    RectTransform iconRt = (RectTransform)iconGo.transform;
-                    iconRt.anchorMin = iconRt.anchorMax = new Vector2(0.5f, 0.5f);
-                    iconRt.sizeDelta = new Vector2(pin, pin);
-                    iconGo.GetComponent<Image>().raycastTarget = false;
-                    iconGo.GetComponent<Image>().preserveAspect = true;
-                    content = iconGo.transform;
+                    Enabled = Bind(page, "Enabled", true, CategoryText[(int)category]),
+                    IconIndex = Bind(page, "Icon", CategoryIcons[(int)category], "")
+                };
+            }
+            LootedIcon = Bind(Page(10 + (int)PinCategory.Chest, "Chest"), "LootedIcon", PinIcon.UtilChestOpen, "");
+            string pickables = Page(10 + (int)PinCategory.Pickable, "Pickable");
+            foreach (PickableGroup group in Enum.GetValues(typeof(PickableGroup)))
+            {
+                // Branches, stones and flint would carpet the map, so they start off.
+                GroupSwitches[group] = Bind(pickables, GroupKeys[(int)group], group != PickableGroup.Junk, "");
+                GroupIcons[group] = Bind(pickables, group + "Icon", GroupIconDefaults[(int)group], "");
+            }
+
+            // Two pages per kind table, its switches and its icons; each name block is the start of the
+            // PinIcon names a kind's own icon is looked for under.
+            var tables = new (PinCategory Category, Subtypes.Entry[] Table, string Kinds, string Icons, string Blocks)[]
+            {
+                (PinCategory.Ore, Subtypes.Ores, "Ore Types", "Ore Icons", "Ore|Resource"),
+                (PinCategory.Dungeon, Subtypes.Dungeons, "Dungeon Kinds", "Dungeon Types", "Dungeon|Poi"),
+                (PinCategory.Camp, Subtypes.Camps, "Camp Kinds", "Camp Types", "Poi|Dungeon"),
+                (PinCategory.BossAltar, Subtypes.Bosses, "Boss Kinds", "Boss Icons", "Boss"),
+                (PinCategory.Miniboss, Subtypes.Minibosses, "Miniboss Kinds", "Miniboss Icons", "Creature|Npc"),
+                (PinCategory.Landmark, Subtypes.Landmarks, "Landmark Kinds", "Landmark Icons", "Poi|Dungeon|Spawner"),
+                (PinCategory.Spawner, Subtypes.Spawners, "Spawner Kinds", "Spawner Icons", "Spawner"),
+                (PinCategory.Trader, Subtypes.Traders, "Trader Kinds", "Trader Icons", "Npc")
+            };
+            List<string> colourKeys = new List<string>();
+            for (int i = 0; i < tables.Length; i++)
+                foreach (Subtypes.Entry entry in Subtypes.DistinctOf(tables[i].Table))
+                {
+                    // The one kind cleared in seconds and rarely worth a trip back starts off.
+                    KindSwitches[tables[i].Category + "/" + entry.Name] = Bind(Page(30 + 2 * i, tables[i].Kinds), entry.Name, entry.Name != "Greydwarf Camp", "");
+                    if (!KindIcons.ContainsKey(entry.Name))
+                        KindIcons[entry.Name] = Bind(Page(31 + 2 * i, tables[i].Icons), entry.Name, IconNamed(entry.Name, tables[i].Blocks), "");
+                    colourKeys.Add(KindColours.KeyFor(tables[i].Category, entry.Name));
                 }
-                Image image = content.GetComponent<Image>();
-                image.sprite = pinData.m_iconElement != null ? pinData.m_iconElement.sprite : pinData.m_icon;
-                image.color = pinData.m_iconElement != null ? pinData.m_iconElement.color : Color.white;
 
-                Button button = spot.GetComponent<Button>();
-                button.targetGraphic = disc;
-                // Pooled buttons keep listeners from earlier opens; without clearing, one click
-                // would fire every group it ever showed.
-                button.onClick.RemoveAllListeners();
-                // pinData and group are declared inside the loop, so each listener keeps its own
-                // member.
-                button.onClick.AddListener(() =>
-                {
-                    Close();
-                    ClusterInspector.FocusSeparated(map, pinData, group);
-                });
-                Hit.Add(spot);
-            }
-            // Surplus spheres left over from an earlier, larger group.
-            for (int i = group.Count; i < Spread.Count; i++)
+            // Colours for every kind, every category and pickable group the setup menu shows, and every
+            // pin type the default table colours.
+            colourKeys.AddRange(Enum.GetNames(typeof(PinCategory)));
+            colourKeys.AddRange(Enum.GetNames(typeof(PickableGroup)));
+            colourKeys.AddRange(KindColours.Table.Keys);
+            foreach (string key in colourKeys.Distinct())
             {
-                Spread[i].SetActive(false);
-                Legs[i].SetActive(false);
+                Colours[key] = Bind(Page(46, "Kind Colours"), key, KindColours.Table.TryGetValue(key, out string hex) ? hex : "", "");
+                Opacities[key] = Bind(Page(47, "Kind Opacity"), key, 100, "", new AcceptableValueRange<int>(0, 100));
             }
 
-            // Lines go beneath the spheres.
-            for (int i = 0; i < group.Count; i++) { Legs[i].transform.SetAsLastSibling(); }
-            for (int i = 0; i < group.Count; i++) { Spread[i].transform.SetAsLastSibling(); }
+            Config.SaveOnConfigSet = true;
+            Config.Save();
 
-            // The popup and the spread are not shown together.
-            ClusterPopup.Hide();
-        }
-
-        /// <summary>Puts it away without remembering anything.</summary>
-        public static void Close()
-        {
-            if (_root != null && _root.activeSelf) { _root.SetActive(false); }
-            _leader = null;
-        }
-
-        /// <summary>Call from the map's own update so it closes when the map does.</summary>
-        public static void Tick(Minimap map)
-        {
-            if (!IsOpen) { return; }
-            // Closes when the leader's icon is gone, has moved more than 2 units (squared distance
-            // over 4), or the zoom has changed by more than 0.5 %.
-            if (_leader?.m_iconElement == null
-                || ((Vector2)_leader.m_iconElement.rectTransform.localPosition - _centre).sqrMagnitude > 4f
-                || Mathf.Abs(map.LargeZoom / _zoom - 1f) > 0.005f)
+            // The settings window draws this one as a button, at the top of the first page, as the setup
+            // menu's own text promises.
+            ConfigurationManagerAttributes button = ConfigText.TagOf(OpenSetup);
+            button.Order = int.MaxValue;
+            button.CustomDrawer = entry =>
             {
-                Close();
-                return;
-            }
-            // Only a fresh press outside every spot closes it; presses on a spot are left to its
-            // button.
-            if (ZInput.GetMouseButtonDown(0) && !Over()) { Close(); }
+                if (GUILayout.Button("Open setup menu", GUILayout.ExpandWidth(true)))
+                    SetupMenu.Open();
+            };
+
+            Translations.WriteTemplate();
+            ConfigText.AppendTemplate(Config, Paths.ConfigPath);
+            ConfigText.Apply(Config, Localization.instance.GetSelectedLanguage());
+            Localization.OnLanguageChange += () => ConfigText.Apply(Config, Localization.instance.GetSelectedLanguage());
+
+            new Harmony(Guid).PatchAll(Assembly.GetExecutingAssembly());
+            Log.LogInfo("Loaded " + Config.Keys.Count + " settings.");
         }
 
-        /// <summary>Whether the cursor is over one of the open spiderfied pins.</summary>
-        private static bool Over()
-        {
-            foreach (RectTransform spot in Hit)
-            {
-                if (spot != null && RectTransformUtility.RectangleContainsScreenPoint(spot, ZInput.pointerPosition)) { return true; }
-            }
-            return false;
-        }
+        private ConfigEntry<T> Bind<T>(string section, string key, T value, string description, AcceptableValueBase range = null) =>
+            Config.Bind(section, key, value, new ConfigDescription(description, range));
 
-        /// <summary>Keeps objects between opens so another one does not have to be
-        /// built for this.</summary>
-        private static RectTransform Get(List<GameObject> pool, string name, int i, params Type[] parts)
-        {
-            // Grows the pool up to index i. Needs _root to exist, since new objects are parented
-            // under it.
-            while (pool.Count <= i)
-            {
-                GameObject go = new GameObject(name, typeof(RectTransform));
-                foreach (Type part in parts) { go.AddComponent(part); }
-                go.transform.SetParent(_root.transform, false);
-                pool.Add(go);
-            }
-            pool[i].SetActive(true);
-            return (RectTransform)pool[i].transform;
-        }
-    }
+        private static string Page(int number, string name) => number.ToString("00") + " " + name;
 
-    /// <summary>Leaving the large map closes any open spread.</summary>
-    [HarmonyPatch(typeof(Minimap), nameof(Minimap.SetMapMode))]
-    internal static class Patch_Minimap_SetMapMode_Spiderfy
-    {
         /// <summary>
-        /// Runs after every mode change; any mode other than the large map closes the spread.
+        /// A kind's own icon: the first PinIcon named after it under one of the blocks, e.g. "Copper" gives
+        /// OreCopper and "Greydwarf" SpawnerGreydwarfNest. Default, the category's icon, where none is.
         /// </summary>
-        private static void Postfix(Minimap __instance) { if (__instance.m_mode != Minimap.MapMode.Large) { ClusterSpiderfy.Close(); } }
+        private static PinIcon IconNamed(string kind, string blocks)
+        {
+            string name = kind.Replace("The ", "").Replace(" ", "");
+            foreach (PinIcon icon in Enum.GetValues(typeof(PinIcon)))
+                if (blocks.Split('|').Any(block => icon.ToString().StartsWith(block + name, StringComparison.OrdinalIgnoreCase)))
+                    return icon;
+            return PinIcon.Default;
+        }
+
+        internal static CategorySettings SettingsFor(PinCategory category) => Categories.GetValueOrDefault(category);
+        internal static ConfigEntry<bool> KindSwitch(PinCategory category, string kind) => KindSwitches.GetValueOrDefault(category + "/" + kind);
+        internal static ConfigEntry<PinIcon> KindIcon(string kind) => KindIcons.GetValueOrDefault(kind);
+        internal static ConfigEntry<bool> PickableSwitch(PickableGroup group) => GroupSwitches.GetValueOrDefault(group);
+        internal static ConfigEntry<PinIcon> PickableIcon(PickableGroup group) => GroupIcons.GetValueOrDefault(group);
+        internal static ConfigEntry<string> KindColourEntry(string key) => Colours.GetValueOrDefault(key);
+        internal static ConfigEntry<int> KindOpacityEntry(string key) => Opacities.GetValueOrDefault(key);
     }
 }

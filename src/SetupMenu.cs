@@ -252,6 +252,10 @@ namespace NormeNia
         {
             private static void Postfix(Player __instance)
             {
+                // Better Map's pins for this world are taken over on every spawn; a second run adds none.
+                if (__instance == Player.m_localPlayer)
+                    BetterMapImport.Run();
+
                 // Only for the local player, once per installation (the flag file), and only while
                 // the game's raven tutorials are on.
                 if (__instance != Player.m_localPlayer || File.Exists(Flag) || Tutorial.instance == null || !Raven.m_tutorialsEnabled)
