@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using UnityEngine;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace NormeNia
@@ -76,20 +75,20 @@ namespace NormeNia
         /// <summary>The width of a panel that holds a grid of this many columns.</summary>
         public static float PanelWidth(int columns) => columns * Cell + 2f * Pad;
 
-        /// <summary>The button the map places its pin types with, whose look and sounds the cells copy.</summary>
+        /// <summary>The button the map places its pin types with; each cell's icon is a copy of it, sounds and all.</summary>
         public static Button FindTemplateButton(Minimap map)
         {
             Transform icon = map.m_largeRoot.transform.Find("IconPanel/Icon0");
             return icon != null ? icon.GetComponent<Button>() : null;
         }
 
-        /// <summary>
-        /// The game's click sounds for a button of the mod's. They ride on the game's own button
-        /// sound component, which the game stand-in this is built on does not have, and no job
-        /// waits on a sound, so the buttons stay silent.
-        /// </summary>
+        /// <summary>Gives a button the game's click sound, taken from the map's pin-type buttons.</summary>
         public static void SlotSounds(GameObject go)
         {
+            Button template = Minimap.instance != null ? FindTemplateButton(Minimap.instance) : null;
+            ButtonSfx sfx = template != null ? template.GetComponent<ButtonSfx>() : null;
+            if (sfx != null && go.GetComponent<ButtonSfx>() == null)
+                go.AddComponent<ButtonSfx>().m_sfxPrefab = sfx.m_sfxPrefab;
         }
 
         /// <summary>
@@ -170,7 +169,6 @@ namespace NormeNia
                 button.onClick = new Button.ButtonClickedEvent();
                 button.onClick.AddListener(() => onPick(code));
                 go.AddComponent<CellHover>().Bind(frame);
-                SlotSounds(go);
                 cells[code] = image;
             }
 

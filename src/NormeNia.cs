@@ -45,7 +45,7 @@ namespace NormeNia
                 return false;
             }
 
-            if (!MapIconPicker.PointerOverPanel() && !PinEditor.PointerOverPanel()
+            if (!MapIconPicker.PointerOverUi() && !PinEditor.PointerOverPanel()
                 && !ClusterInspector.PointerOver())
             {
                 return true;
