@@ -26,11 +26,7 @@ namespace BepInEx
         }
     }
 
-    public class PluginInfo
-    {
-        public BepInPlugin Metadata { get; internal set; }
-        public BaseUnityPlugin Instance { get; internal set; }
-    }
+    public class PluginInfo { }
 
     /// <summary>The loader's folders; the host points ConfigPath where it likes.</summary>
     public static class Paths
@@ -40,7 +36,6 @@ namespace BepInEx
 
     public abstract class BaseUnityPlugin : MonoBehaviour
     {
-        public PluginInfo Info { get; }
         public ConfigFile Config { get; }
         protected ManualLogSource Logger { get; }
 
@@ -48,12 +43,9 @@ namespace BepInEx
         protected BaseUnityPlugin()
         {
             BepInPlugin metadata = GetType().GetCustomAttribute<BepInPlugin>();
-            if (!Chainloader.PluginInfos.TryGetValue(metadata.GUID, out PluginInfo info))
-                Chainloader.PluginInfos[metadata.GUID] = info = new PluginInfo { Metadata = metadata };
-            info.Instance = this;
-            Info = info;
+            Chainloader.PluginInfos[metadata.GUID] = new PluginInfo();
             Logger = new ManualLogSource(metadata.Name);
-            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), false, metadata);
+            Config = new ConfigFile(Path.Combine(Paths.ConfigPath, metadata.GUID + ".cfg"), metadata);
         }
     }
 }

@@ -1,7 +1,6 @@
 // Stands in for the BepInEx mod loader: settings, their descriptions and acceptable values.
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 namespace BepInEx.Configuration
 {
@@ -17,18 +16,11 @@ namespace BepInEx.Configuration
             AcceptableValues = acceptableValues;
             Tags = tags ?? new object[0];
         }
-
-        public static ConfigDescription Empty { get; } = new ConfigDescription("");
     }
 
     public abstract class AcceptableValueBase
     {
-        public Type ValueType { get; }
-
-        protected AcceptableValueBase(Type valueType) { ValueType = valueType; }
-
         public abstract object Clamp(object value);
-        public abstract bool IsValid(object value);
         /// <summary>The "# Acceptable ..." comment line of the .cfg file.</summary>
         public abstract string ToDescriptionString();
     }
@@ -38,7 +30,7 @@ namespace BepInEx.Configuration
         public T MinValue { get; }
         public T MaxValue { get; }
 
-        public AcceptableValueRange(T minValue, T maxValue) : base(typeof(T))
+        public AcceptableValueRange(T minValue, T maxValue)
         {
             MinValue = minValue;
             MaxValue = maxValue;
@@ -46,22 +38,8 @@ namespace BepInEx.Configuration
 
         public override object Clamp(object value) =>
             MinValue.CompareTo(value) > 0 ? MinValue : MaxValue.CompareTo(value) < 0 ? MaxValue : value;
-        public override bool IsValid(object value) => MinValue.CompareTo(value) <= 0 && MaxValue.CompareTo(value) >= 0;
         public override string ToDescriptionString() =>
             "# Acceptable value range: From " + TypeText.ToText(MinValue, typeof(T)) + " to " + TypeText.ToText(MaxValue, typeof(T));
-    }
-
-    public class AcceptableValueList<T> : AcceptableValueBase where T : IEquatable<T>
-    {
-        public virtual T[] AcceptableValues { get; }
-
-        public AcceptableValueList(params T[] acceptableValues) : base(typeof(T)) { AcceptableValues = acceptableValues; }
-
-        /// <summary>A value not in the list becomes the first one.</summary>
-        public override object Clamp(object value) => IsValid(value) ? value : AcceptableValues[0];
-        public override bool IsValid(object value) => value is T v && AcceptableValues.Any(a => a.Equals(v));
-        public override string ToDescriptionString() =>
-            "# Acceptable values: " + string.Join(", ", AcceptableValues.Select(a => TypeText.ToText(a, typeof(T))));
     }
 
     public abstract class ConfigEntryBase
@@ -80,7 +58,7 @@ namespace BepInEx.Configuration
             Definition = definition;
             SettingType = settingType;
             DefaultValue = defaultValue;
-            Description = configDescription ?? ConfigDescription.Empty;
+            Description = configDescription;
         }
 
         public string GetSerializedValue() => TypeText.ToText(BoxedValue, SettingType);
@@ -88,8 +66,6 @@ namespace BepInEx.Configuration
 
         protected T ClampValue<T>(T value) =>
             Description.AcceptableValues == null ? value : (T)Description.AcceptableValues.Clamp(value);
-
-        protected void OnSettingChanged(object sender) => ConfigFile.OnSettingChanged(sender, this);
 
         /// <summary>The comment lines above the setting in the .cfg file.</summary>
         internal IEnumerable<string> Comments()
@@ -124,7 +100,7 @@ namespace BepInEx.Configuration
                 if (EqualityComparer<T>.Default.Equals(value, _value)) return;
                 _value = value;
                 SettingChanged?.Invoke(this, EventArgs.Empty);
-                OnSettingChanged(this);
+                if (ConfigFile.SaveOnConfigSet) ConfigFile.Save();
             }
         }
 

@@ -1,6 +1,5 @@
 // Stands in for the BepInEx mod loader: the settings file (<GUID>.cfg) and its text form.
 using System;
-using System.Collections;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -21,20 +20,12 @@ namespace BepInEx.Configuration
         }
 
         public bool Equals(ConfigDefinition other) => other != null && Section == other.Section && Key == other.Key;
-        public override bool Equals(object obj) => Equals(obj as ConfigDefinition);
         public override int GetHashCode() => HashCode.Combine(Section, Key);
         public override string ToString() => Section + "." + Key;
     }
 
-    public sealed class SettingChangedEventArgs : EventArgs
-    {
-        public ConfigEntryBase ChangedSetting { get; }
-
-        public SettingChangedEventArgs(ConfigEntryBase changedSetting) { ChangedSetting = changedSetting; }
-    }
-
     /// <summary>Settings in bind order, read from and written to one .cfg file.</summary>
-    public class ConfigFile : IEnumerable<KeyValuePair<ConfigDefinition, ConfigEntryBase>>
+    public class ConfigFile
     {
         private readonly OrderedDictionary<ConfigDefinition, ConfigEntryBase> _entries = new OrderedDictionary<ConfigDefinition, ConfigEntryBase>();
         /// <summary>Values read from the file for keys not bound yet; applied when bound, written back meanwhile.</summary>
@@ -43,30 +34,22 @@ namespace BepInEx.Configuration
 
         public string ConfigFilePath { get; }
         public bool SaveOnConfigSet { get; set; } = true;
-        public event EventHandler<SettingChangedEventArgs> SettingChanged;
-        public event EventHandler ConfigReloaded;
 
-        public ConfigFile(string configPath, bool saveOnInit, BepInPlugin ownerMetadata = null)
+        public ConfigFile(string configPath, BepInPlugin ownerMetadata)
         {
             ConfigFilePath = Path.GetFullPath(configPath);
             _owner = ownerMetadata;
             if (File.Exists(ConfigFilePath)) Reload();
-            else if (saveOnInit) Save();
         }
 
         public ConfigEntryBase this[ConfigDefinition key] => _entries[key];
         public ICollection<ConfigDefinition> Keys => _entries.Keys;
-        public bool ContainsKey(ConfigDefinition key) => _entries.ContainsKey(key);
-        public IEnumerator<KeyValuePair<ConfigDefinition, ConfigEntryBase>> GetEnumerator() => _entries.GetEnumerator();
-        IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, string description) =>
-            Bind(new ConfigDefinition(section, key), defaultValue, new ConfigDescription(description));
-        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription = null) =>
+        public ConfigEntry<T> Bind<T>(string section, string key, T defaultValue, ConfigDescription configDescription) =>
             Bind(new ConfigDefinition(section, key), defaultValue, configDescription);
 
         /// <summary>Binding a key twice returns the first entry; a value the file holds replaces the default.</summary>
-        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription = null)
+        public ConfigEntry<T> Bind<T>(ConfigDefinition configDefinition, T defaultValue, ConfigDescription configDescription)
         {
             if (_entries.TryGetValue(configDefinition, out ConfigEntryBase existing)) return (ConfigEntry<T>)existing;
             ConfigEntry<T> entry = new ConfigEntry<T>(this, configDefinition, defaultValue, configDescription);
@@ -97,15 +80,13 @@ namespace BepInEx.Configuration
                 if (_orphans.Remove(pair.Key, out string text))
                     try { pair.Value.SetSerializedValue(text); } catch (Exception) { }
             SaveOnConfigSet = save;
-            ConfigReloaded?.Invoke(this, EventArgs.Empty);
         }
 
         /// <summary>Writes every setting, sections in name order, entries in bind order.</summary>
         public void Save()
         {
             StringBuilder text = new StringBuilder();
-            if (_owner != null)
-                text.Append("## Settings file was created by plugin " + _owner.Name + " v" + _owner.Version + "\n## Plugin GUID: " + _owner.GUID + "\n\n");
+            text.Append("## Settings file was created by plugin " + _owner.Name + " v" + _owner.Version + "\n## Plugin GUID: " + _owner.GUID + "\n\n");
             IEnumerable<(ConfigDefinition Key, IEnumerable<string> Lines)> all =
                 _entries.Select(e => (e.Key, e.Value.Comments().Append(e.Key.Key + " = " + e.Value.GetSerializedValue())))
                 .Concat(_orphans.Select(o => (o.Key, Enumerable.Repeat(o.Key.Key + " = " + o.Value, 1))));
@@ -116,12 +97,6 @@ namespace BepInEx.Configuration
             }
             Directory.CreateDirectory(Path.GetDirectoryName(ConfigFilePath));
             File.WriteAllText(ConfigFilePath, text.ToString(), new UTF8Encoding(false));
-        }
-
-        internal void OnSettingChanged(object sender, ConfigEntryBase changed)
-        {
-            SettingChanged?.Invoke(sender, new SettingChangedEventArgs(changed));
-            if (SaveOnConfigSet) Save();
         }
     }
 

@@ -23,7 +23,6 @@ namespace BepInEx.Configuration
 
         /// <summary>The main key, then its modifiers: "Z + LeftControl".</summary>
         public string Serialize() => string.Join(" + ", Modifiers.Prepend(MainKey));
-        public override string ToString() => Serialize();
 
         /// <summary>Reads the text form; text that names no keys gives Empty.</summary>
         public static KeyboardShortcut Deserialize(string text)
@@ -41,7 +40,5 @@ namespace BepInEx.Configuration
         public bool IsDown() => MainKey != KeyCode.None && Input.GetKeyDown(MainKey) && Modifiers.All(Input.GetKey);
 
         public bool Equals(KeyboardShortcut other) => MainKey == other.MainKey && Modifiers.SequenceEqual(other.Modifiers);
-        public override bool Equals(object obj) => obj is KeyboardShortcut other && Equals(other);
-        public override int GetHashCode() => Modifiers.Aggregate((int)MainKey, (h, k) => h * 31 + (int)k);
     }
 }

@@ -23,7 +23,6 @@ namespace UnityEngine
         public static implicit operator bool(Object o) => !Same(o, null);
         public override bool Equals(object o) => o is Object x ? Same(this, x) : o is null && _dead;
         public override int GetHashCode() => base.GetHashCode();
-        public override string ToString() => name + " (" + GetType().FullName + ")";
 
         /// <summary>Destroys at once (the engine waits for the frame's end): the object leaves the hierarchy and reads as null.</summary>
         public static void Destroy(Object obj)
@@ -60,9 +59,7 @@ namespace UnityEngine
             }
         }
 
-        public static T Instantiate<T>(T original) where T : Object => Clone(original, null, false, null, default);
         public static T Instantiate<T>(T original, Transform parent) where T : Object => Clone(original, parent, false, null, default);
-        public static T Instantiate<T>(T original, Transform parent, bool worldPositionStays) where T : Object => Clone(original, parent, worldPositionStays, null, default);
         public static T Instantiate<T>(T original, Vector3 position, Quaternion rotation) where T : Object => Clone(original, null, false, position, rotation);
 
         // A copy of the whole object with its children and components; references into the copied
@@ -79,7 +76,7 @@ namespace UnityEngine
             if (at.HasValue)
             {
                 root.transform.position = at.Value;
-                root.transform.rotation = rotation;
+                root.transform.localRotation = rotation;
             }
             root.transform.SetParent(parent, stays);
             if (root.activeInHierarchy)
@@ -147,8 +144,6 @@ namespace UnityEngine
         internal readonly List<Component> _parts = new List<Component>();
         internal bool _self = true;
         private readonly RectTransform _transform;
-
-        public GameObject() : this("New Game Object") { }
 
         public GameObject(string name, params Type[] components)
         {
@@ -257,7 +252,6 @@ namespace UnityEngine
             return default;
         }
 
-        public Component GetComponent(Type type) => _parts.FirstOrDefault(type.IsInstanceOfType);
         public T[] GetComponents<T>() => _parts.OfType<T>().ToArray();
         public T GetComponentInChildren<T>(bool includeInactive = false) => GetComponentsInChildren<T>(includeInactive).FirstOrDefault();
 
@@ -297,10 +291,7 @@ namespace UnityEngine
         public override string name { get => _go.name; set => _go.name = value; }
 
         public T GetComponent<T>() => _go.GetComponent<T>();
-        public Component GetComponent(Type type) => _go.GetComponent(type);
         public T[] GetComponents<T>() => _go.GetComponents<T>();
-        public T GetComponentInChildren<T>(bool includeInactive = false) => _go.GetComponentInChildren<T>(includeInactive);
-        public T[] GetComponentsInChildren<T>(bool includeInactive = false) => _go.GetComponentsInChildren<T>(includeInactive);
         public T GetComponentInParent<T>(bool includeInactive = false) => _go.GetComponentInParent<T>(includeInactive);
     }
 
@@ -383,16 +374,6 @@ namespace UnityEngine
             return c;
         }
 
-        public void StopCoroutine(Coroutine routine)
-        {
-            if (routine == null)
-                return;
-            routine._done = true;
-            _routines.Remove(routine);
-        }
-
-        public void StopCoroutine(IEnumerator routine) => StopCoroutine(_routines.Find(c => c._routine == routine));
-
         public void StopAllCoroutines()
         {
             foreach (Coroutine c in _routines)
@@ -410,48 +391,16 @@ namespace UnityEngine
         }
     }
 
-    public class YieldInstruction { }
-
-    public sealed class WaitForSeconds : YieldInstruction
-    {
-        internal readonly float _seconds;
-        public WaitForSeconds(float seconds) { _seconds = seconds; }
-    }
-
-    public sealed class WaitForSecondsRealtime : YieldInstruction
-    {
-        internal readonly float _seconds;
-        public WaitForSecondsRealtime(float time) { _seconds = time; }
-    }
-
-    public sealed class WaitUntil : YieldInstruction
-    {
-        internal readonly Func<bool> _predicate;
-        public WaitUntil(Func<bool> predicate) { _predicate = predicate; }
-    }
-
-    public sealed class Coroutine : YieldInstruction
+    public sealed class Coroutine
     {
         internal readonly IEnumerator _routine;
         internal bool _done;
-        private object _wait;
-        private float _until;
         private int _frame;
 
         internal Coroutine(IEnumerator routine) { _routine = routine; }
 
-        // Whether what the routine last yielded is over: null and anything else waits one frame.
-        internal bool Ready()
-        {
-            switch (_wait)
-            {
-                case WaitForSeconds _: return Time.time >= _until;
-                case WaitForSecondsRealtime _: return Time.unscaledTime >= _until;
-                case WaitUntil w: return w._predicate();
-                case Coroutine c: return c._done;
-                default: return _frame != Time.frameCount;
-            }
-        }
+        // Whatever the routine yields, it goes on at the next frame.
+        internal bool Ready() => _frame != Time.frameCount;
 
         /// <summary>Runs to the next yield; false once the routine has ended.</summary>
         internal bool Step()
@@ -459,11 +408,6 @@ namespace UnityEngine
             _frame = Time.frameCount;
             bool more = false;
             Host.Guard(() => more = _routine.MoveNext());
-            _wait = more ? _routine.Current : null;
-            if (_wait is WaitForSeconds s)
-                _until = Time.time + s._seconds;
-            else if (_wait is WaitForSecondsRealtime r)
-                _until = Time.unscaledTime + r._seconds;
             _done = !more;
             return more;
         }
@@ -471,9 +415,8 @@ namespace UnityEngine
 
     public class Camera : Behaviour { }
 
-    public enum CursorLockMode { None, Locked, Confined }
-    public enum TextureFormat { Alpha8 = 1, RGB24 = 3, RGBA32 = 4, ARGB32 = 5 }
-    public enum FilterMode { Point, Bilinear, Trilinear }
+    public enum CursorLockMode { None, Locked }
+    public enum TextureFormat { RGBA32 = 4 }
     public enum TextureWrapMode { Repeat, Clamp }
     public enum SpriteMeshType { FullRect, Tight }
 
@@ -481,7 +424,6 @@ namespace UnityEngine
     {
         public int width { get; protected set; }
         public int height { get; protected set; }
-        public FilterMode filterMode { get; set; } = FilterMode.Bilinear;
         public TextureWrapMode wrapMode { get; set; }
     }
 
@@ -496,15 +438,10 @@ namespace UnityEngine
         {
             this.width = width;
             this.height = height;
-            format = textureFormat;
             _pixels = new Color[width * height];
         }
 
-        public TextureFormat format { get; }
-
         public void SetPixel(int x, int y, Color color) => _pixels[Index(x, y)] = color;
-        public Color GetPixel(int x, int y) => _pixels[Index(x, y)];
-        public void SetPixels(Color[] colors) => Array.Copy(colors, _pixels, Math.Min(colors.Length, _pixels.Length));
 
         /// <summary>Uploads to the graphics card in the engine; nothing to upload here.</summary>
         public void Apply() { }
@@ -517,17 +454,13 @@ namespace UnityEngine
     {
         private Sprite() { }
 
-        public Texture2D texture { get; private set; }
         public Rect rect { get; private set; }
-        /// <summary>In pixels from the rect's corner, as the engine gives it.</summary>
-        public Vector2 pivot { get; private set; }
         public float pixelsPerUnit { get; private set; }
-        public Vector4 border { get; private set; }
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit = 100f) =>
             Create(texture, rect, pivot, pixelsPerUnit, 0, SpriteMeshType.Tight, Vector4.zero);
 
         public static Sprite Create(Texture2D texture, Rect rect, Vector2 pivot, float pixelsPerUnit, uint extrude, SpriteMeshType meshType, Vector4 border) =>
-            new Sprite { texture = texture, rect = rect, pivot = Vector2.Scale(pivot, rect.size), pixelsPerUnit = pixelsPerUnit, border = border };
+            new Sprite { rect = rect, pixelsPerUnit = pixelsPerUnit };
     }
 }

@@ -21,7 +21,6 @@ namespace UnityEngine.Events
     public class UnityEvent : UnityEventBase
     {
         public void AddListener(UnityAction call) => _calls.Add(call);
-        public void RemoveListener(UnityAction call) => _calls.Remove(call);
 
         public void Invoke()
         {
@@ -33,7 +32,6 @@ namespace UnityEngine.Events
     public class UnityEvent<T0> : UnityEventBase
     {
         public void AddListener(UnityAction<T0> call) => _calls.Add(call);
-        public void RemoveListener(UnityAction<T0> call) => _calls.Remove(call);
 
         public void Invoke(T0 arg0)
         {
@@ -73,7 +71,6 @@ namespace UnityEngine.EventSystems
 
         public Vector2 position { get; set; }
         public Vector2 delta { get; set; }
-        public Vector2 pressPosition { get; set; }
         public InputButton button { get; set; }
         /// <summary>Screen-space overlay canvases take no camera.</summary>
         public Camera pressEventCamera => null;
@@ -87,8 +84,8 @@ namespace UnityEngine.EventSystems
     /// <summary>
     /// Each frame (Host.Frame) turns the raw pointer into events for the topmost raycast target:
     /// an enabled Graphic with raycastTarget under some Canvas, whose rect holds the pointer and
-    /// which no Mask, RectMask2D or blocking CanvasGroup above it keeps out; topmost is the highest
-    /// sorting order (of the nearest root or overriding canvas), then the latest in hierarchy order.
+    /// which no RectMask2D above it keeps out; topmost is the highest sorting order (of the nearest
+    /// root or overriding canvas), then the latest in hierarchy order.
     /// Enter and exit go to every object along the target's parent chain that it comes into or
     /// leaves; the other events to the nearest object up from the target with a handler. A click is
     /// a release over the object that took the press; moving while pressed drags.
@@ -165,11 +162,10 @@ namespace UnityEngine.EventSystems
 
         private void Press(PointerEventData e, GameObject over)
         {
-            e.pressPosition = e.position;
             e.eligibleForClick = true;
             e.dragging = false;
             Selectable s = over != null ? over.GetComponentInParent<Selectable>() : null;
-            SetSelectedGameObject(s != null && s.IsInteractable() ? s.gameObject : null);
+            SetSelectedGameObject(s != null ? s.gameObject : null);
             GameObject down = Handler<IPointerDownHandler>(over);
             Execute<IPointerDownHandler>(down, h => h.OnPointerDown(e));
             e.pointerPress = down != null ? down : Handler<IPointerClickHandler>(over);
@@ -260,19 +256,10 @@ namespace UnityEngine.EventSystems
         {
             if (!RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, pos))
                 return false;
-            bool groups = true;
             for (; t != null; t = t.parent)
                 foreach (Component c in t.gameObject._parts)
-                {
-                    if ((c is Mask || c is RectMask2D) && ((Behaviour)c).enabled && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, pos))
+                    if (c is RectMask2D m && m.enabled && !RectTransformUtility.RectangleContainsScreenPoint((RectTransform)t, pos))
                         return false;
-                    if (c is CanvasGroup g && g.enabled && groups)
-                    {
-                        if (!g.blocksRaycasts)
-                            return false;
-                        groups = !g.ignoreParentGroups;
-                    }
-                }
             return true;
         }
     }

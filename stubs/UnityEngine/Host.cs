@@ -10,9 +10,9 @@
 //   Host.Reset()       destroys every object; clears input, time, the GUI record and the URLs.
 //   Host.Errors        exceptions thrown by behaviours, handlers and coroutines, each also printed;
 //                      as in the engine, the frame goes on past them.
-//   Input.mousePosition, Input.mouseScrollDelta, Input.SetKey(key, held),
-//   Input.SetMouseButton(button, held): raw input. GetKeyDown and the like see a change in the
-//                      next Frame, so a click is a press in one frame and a release in a later one.
+//   Input.mousePosition, Input.mouseScrollDelta, Input.SetKey(key, held), the mouse buttons being
+//                      KeyCode.Mouse0 to Mouse2: raw input. GetKeyDown and the like see a change in
+//                      the next Frame, so a click is a press in one frame and a release in a later one.
 //   Application.OpenedURLs: every address OpenURL was given.
 //   GUI.Press(text), GUI.Drawn: see IMGUI.cs.
 // Unlike the engine, Object.Destroy acts at once.
@@ -36,7 +36,6 @@ namespace UnityEngine
             Input.Edges();
             Time.frameCount++;
             Time.deltaTime = Time.unscaledDeltaTime = FrameTime;
-            Time.time += FrameTime;
             Time.unscaledTime += FrameTime;
             Layout();
             MonoBehaviour[] all = MonoBehaviour.Live.ToArray();
@@ -81,7 +80,7 @@ namespace UnityEngine
             GameObject.All.Clear();
             MonoBehaviour.Live.Clear();
             Input.Clear();
-            Time.time = Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
+            Time.deltaTime = Time.unscaledTime = Time.unscaledDeltaTime = 0f;
             Time.frameCount = 0;
             GUI.Clear();
             Application.OpenedURLs.Clear();
@@ -112,7 +111,6 @@ namespace UnityEngine
 
     public static class Time
     {
-        public static float time { get; internal set; }
         public static float deltaTime { get; internal set; }
         public static float unscaledTime { get; internal set; }
         public static float unscaledDeltaTime { get; internal set; }
@@ -158,9 +156,6 @@ namespace UnityEngine
             else
                 Held.Remove(key);
         }
-
-        /// <summary>For the host: 0 left, 1 right, 2 middle.</summary>
-        public static void SetMouseButton(int button, bool held) => SetKey(KeyCode.Mouse0 + button, held);
 
         // Down and up are the changes since the last frame.
         internal static void Edges()

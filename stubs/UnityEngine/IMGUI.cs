@@ -4,14 +4,11 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public sealed class GUIStyle
-    {
-        public string name { get; set; } = "";
-    }
+    public sealed class GUIStyle { }
 
     public sealed class GUISkin
     {
-        public GUIStyle button { get; } = new GUIStyle { name = "button" };
+        public GUIStyle button { get; } = new GUIStyle();
     }
 
     public sealed class GUILayoutOption

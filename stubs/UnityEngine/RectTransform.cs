@@ -7,7 +7,7 @@ using System.Collections.Generic;
 
 namespace UnityEngine
 {
-    public class Transform : Component, IEnumerable
+    public abstract class Transform : Component, IEnumerable
     {
         /// <summary>The objects with no parent, in order: the roots of every hierarchy.</summary>
         internal static readonly List<Transform> Roots = new List<Transform>();
@@ -18,23 +18,16 @@ namespace UnityEngine
 
         internal Transform() { }
 
-        public Transform parent { get => _parent; set => SetParent(value); }
-        public int childCount => _kids.Count;
+        public Transform parent => _parent;
         public Transform GetChild(int index) => _kids[index];
         public IEnumerator GetEnumerator() => _kids.ToArray().GetEnumerator();
 
-        public virtual Vector3 localPosition { get; set; }
+        public abstract Vector3 localPosition { get; set; }
         public Vector3 localScale { get => _scale; set => _scale = value; }
         public Quaternion localRotation { get => _rotation; set => _rotation = value; }
 
-        public Quaternion rotation
-        {
-            get => _parent == null ? _rotation : _parent.rotation * _rotation;
-            set => _rotation = _parent == null ? value : _parent.rotation.Inverse * value;
-        }
-
         // A root screen canvas stands apart from whatever it hangs under, as the engine places it.
-        internal virtual bool IsScreen => false;
+        internal abstract bool IsScreen { get; }
 
         public Vector3 position
         {
@@ -51,8 +44,6 @@ namespace UnityEngine
             Vector3 d = position - this.position, s = lossyScale;
             return new Vector3(d.x / s.x, d.y / s.y, d.z / s.z);
         }
-
-        public void SetParent(Transform p) => SetParent(p, true);
 
         public void SetParent(Transform parent, bool worldPositionStays)
         {
@@ -94,7 +85,6 @@ namespace UnityEngine
         }
 
         public void SetAsLastSibling() => SetSiblingIndex(int.MaxValue);
-        public void SetAsFirstSibling() => SetSiblingIndex(0);
 
         /// <summary>A child by name, or a path of names "a/b/c" down the children.</summary>
         public Transform Find(string n)

@@ -5,23 +5,22 @@ using System;
 using System.Text.RegularExpressions;
 using UnityEngine;
 using UnityEngine.Events;
-using UnityEngine.EventSystems;
 using UnityEngine.UI;
 
 namespace TMPro
 {
     public enum TextAlignmentOptions
     {
-        TopLeft = 257, Top = 258, TopRight = 260, Left = 513, Center = 514, Right = 516,
-        BottomLeft = 1025, Bottom = 1026, BottomRight = 1028, MidlineLeft = 4097, Midline = 4098, MidlineRight = 4100
+        TopLeft = 257, Left = 513, Center = 514, Right = 516,
+        BottomLeft = 1025, Bottom = 1026, MidlineLeft = 4097, MidlineRight = 4100
     }
 
     [Flags]
-    public enum FontStyles { Normal = 0, Bold = 1, Italic = 2, Underline = 4 }
+    public enum FontStyles { Bold = 1, Italic = 2 }
 
-    public enum TextWrappingModes { NoWrap, Normal, PreserveWhitespace, PreserveWhitespaceNoWrap }
+    public enum TextWrappingModes { NoWrap, Normal }
 
-    public enum TextOverflowModes { Overflow, Ellipsis, Masking, Truncate }
+    public enum TextOverflowModes { Ellipsis = 1 }
 
     public class TMP_FontAsset : UnityEngine.Object { }
 
@@ -36,21 +35,12 @@ namespace TMPro
         public TextWrappingModes textWrappingMode { get; set; } = TextWrappingModes.Normal;
         public TextOverflowModes overflowMode { get; set; }
         public TMP_FontAsset font { get; set; }
-        /// <summary>Left, top, right, bottom.</summary>
-        public Vector4 margin { get; set; }
-        public bool richText { get; set; } = true;
         public float characterSpacing { get; set; }
-
-        public bool enableWordWrapping
-        {
-            get => textWrappingMode == TextWrappingModes.Normal || textWrappingMode == TextWrappingModes.PreserveWhitespace;
-            set => textWrappingMode = value ? TextWrappingModes.Normal : TextWrappingModes.NoWrap;
-        }
 
         /// <summary>The longest line, unwrapped.</summary>
         public float preferredWidth => Measure(_text, float.PositiveInfinity).x;
         /// <summary>The height wrapped within the rect's width.</summary>
-        public float preferredHeight => Measure(_text, rectTransform.rect.width - margin.x - margin.z).y;
+        public float preferredHeight => Measure(_text, rectTransform.rect.width).y;
 
         public Vector2 GetPreferredValues(string text) => Measure(text, float.PositiveInfinity);
         public Vector2 GetPreferredValues(string text, float width, float height) => Measure(text, width);
@@ -59,12 +49,12 @@ namespace TMPro
 
         private Vector2 Measure(string s, float width)
         {
-            s = richText ? Regex.Replace(s ?? "", "<[^>]*>", "") : s ?? "";
+            s = Regex.Replace(s ?? "", "<[^>]*>", "");
             if (s.Length == 0)
-                return new Vector2(margin.x + margin.z, margin.y + margin.w);
+                return Vector2.zero;
             float glyph = fontSize * 0.5f, widest = 0f;
             int lines = 0;
-            bool wrap = enableWordWrapping && width > 0f;
+            bool wrap = textWrappingMode != TextWrappingModes.NoWrap && width > 0f;
             foreach (string line in s.Split('\n'))
             {
                 int n = 0;
@@ -82,16 +72,16 @@ namespace TMPro
                 widest = Math.Max(widest, n * glyph);
                 lines++;
             }
-            return new Vector2(widest + margin.x + margin.z, lines * fontSize * 1.2f + margin.y + margin.w);
+            return new Vector2(widest, lines * fontSize * 1.2f);
         }
     }
 
     public class TextMeshProUGUI : TMP_Text { }
 
     /// <summary>
-    /// Focused by a click on it (it becomes the selection) or ActivateInputField, unfocused by a
-    /// click elsewhere or DeactivateInputField, which ends the edit (onEndEdit). Text comes in
-    /// through the text property or Host.Type.
+    /// Focused by a click on it (it becomes the selection), unfocused by a click elsewhere or
+    /// DeactivateInputField, which ends the edit (onEndEdit). Text comes in through the text
+    /// property or Host.Type.
     /// </summary>
     public class TMP_InputField : Selectable
     {
@@ -106,7 +96,6 @@ namespace TMPro
         public SubmitEvent onEndEdit { get; set; } = new SubmitEvent();
         public TMP_Text textComponent { get; set; }
         public Graphic placeholder { get; set; }
-        public int characterLimit { get; set; }
         public bool isFocused => _focused;
 
         /// <summary>Setting a new text shows it and fires onValueChanged.</summary>
@@ -116,23 +105,13 @@ namespace TMPro
             set
             {
                 value ??= "";
-                if (characterLimit > 0 && value.Length > characterLimit)
-                    value = value.Substring(0, characterLimit);
                 if (value == _text)
                     return;
                 _text = value;
                 if (textComponent != null)
                     textComponent.text = value;
-                if (placeholder != null)
-                    placeholder.enabled = value.Length == 0;
                 onValueChanged.Invoke(value);
             }
-        }
-
-        public void ActivateInputField()
-        {
-            EventSystem.current.SetSelectedGameObject(gameObject);
-            _focused = true;
         }
 
         public void DeactivateInputField()

@@ -9,7 +9,7 @@ using UnityEngine.EventSystems;
 
 namespace UnityEngine
 {
-    public enum RenderMode { ScreenSpaceOverlay, ScreenSpaceCamera, WorldSpace }
+    public enum RenderMode { ScreenSpaceOverlay, WorldSpace }
 
     public enum TextAnchor { UpperLeft, UpperCenter, UpperRight, MiddleLeft, MiddleCenter, MiddleRight, LowerLeft, LowerCenter, LowerRight }
 
@@ -35,14 +35,6 @@ namespace UnityEngine
             }
         }
     }
-
-    public sealed class CanvasGroup : Behaviour
-    {
-        public float alpha { get; set; } = 1f;
-        public bool interactable { get; set; } = true;
-        public bool blocksRaycasts { get; set; } = true;
-        public bool ignoreParentGroups { get; set; }
-    }
 }
 
 namespace UnityEngine.UI
@@ -56,13 +48,10 @@ namespace UnityEngine.UI
 
     public class Image : Graphic
     {
-        public enum Type { Simple, Sliced, Tiled, Filled }
-
-        private float _fill = 1f;
+        public enum Type { Sliced = 1 }
 
         public Sprite sprite { get; set; }
         public Type type { get; set; }
-        public float fillAmount { get => _fill; set => _fill = Mathf.Clamp01(value); }
         public bool preserveAspect { get; set; }
 
         // The sprite's pixels at the canvas's 100 pixels per unit.
@@ -75,16 +64,11 @@ namespace UnityEngine.UI
         public Rect uvRect { get; set; } = new Rect(0f, 0f, 1f, 1f);
     }
 
-    public class Mask : UIBehaviour
-    {
-        public bool showMaskGraphic { get; set; } = true;
-    }
-
     public class RectMask2D : UIBehaviour { }
 
     public class CanvasScaler : UIBehaviour
     {
-        public enum ScaleMode { ConstantPixelSize, ScaleWithScreenSize, ConstantPhysicalSize }
+        public enum ScaleMode { ScaleWithScreenSize = 1 }
 
         public ScaleMode uiScaleMode { get; set; }
         public Vector2 referenceResolution { get; set; } = new Vector2(800f, 600f);
@@ -112,27 +96,11 @@ namespace UnityEngine.UI
     // and not on some handler further up.
     public class Selectable : UIBehaviour, IPointerDownHandler, IPointerUpHandler, IPointerEnterHandler, IPointerExitHandler
     {
-        public enum Transition { None, ColorTint, SpriteSwap, Animation }
+        public enum Transition { None, ColorTint }
 
-        public bool interactable { get; set; } = true;
         public Graphic targetGraphic { get; set; }
         public Transition transition { get; set; } = Transition.ColorTint;
         public ColorBlock colors { get; set; } = ColorBlock.defaultColorBlock;
-
-        public bool IsInteractable()
-        {
-            if (!interactable)
-                return false;
-            for (Transform t = transform; t != null; t = t.parent)
-                foreach (CanvasGroup g in t.GetComponents<CanvasGroup>())
-                {
-                    if (g.enabled && !g.interactable)
-                        return false;
-                    if (g.ignoreParentGroups)
-                        return true;
-                }
-            return true;
-        }
 
         public virtual void OnPointerDown(PointerEventData eventData) { }
         public virtual void OnPointerUp(PointerEventData eventData) { }
@@ -151,7 +119,7 @@ namespace UnityEngine.UI
 
         public virtual void OnPointerClick(PointerEventData eventData)
         {
-            if (eventData.button == PointerEventData.InputButton.Left && IsActive() && IsInteractable())
+            if (eventData.button == PointerEventData.InputButton.Left && IsActive())
                 onClick.Invoke();
         }
     }
@@ -163,7 +131,7 @@ namespace UnityEngine.UI
     /// </summary>
     public class ScrollRect : UIBehaviour, IDragHandler
     {
-        public enum MovementType { Unrestricted, Elastic, Clamped }
+        public enum MovementType { Elastic, Clamped }
 
         public class ScrollRectEvent : UnityEvent<Vector2> { }
 
@@ -172,7 +140,6 @@ namespace UnityEngine.UI
         public RectTransform content { get; set; }
         public RectTransform viewport { get; set; }
         public bool horizontal { get; set; } = true;
-        public bool vertical { get; set; } = true;
         public MovementType movementType { get; set; } = MovementType.Elastic;
         public float scrollSensitivity { get; set; } = 1f;
         public ScrollRectEvent onValueChanged { get; set; } = new ScrollRectEvent();
@@ -197,20 +164,10 @@ namespace UnityEngine.UI
             return hidden <= 0f ? (v.min[axis] > c.min[axis] ? 1f : 0f) : (v.min[axis] - c.min[axis]) / hidden;
         }
 
-        public float verticalNormalizedPosition
-        {
-            get => Normalized(1);
-            set
-            {
-                Bounds(out Rect c, out Rect v);
-                content.anchoredPosition += new Vector2(0f, v.yMin - value * (c.height - v.height) - c.yMin);
-            }
-        }
-
         public virtual void OnDrag(PointerEventData eventData)
         {
             if (content != null && eventData.button == PointerEventData.InputButton.Left)
-                content.anchoredPosition += new Vector2(horizontal ? eventData.delta.x : 0f, vertical ? eventData.delta.y : 0f);
+                content.anchoredPosition += new Vector2(horizontal ? eventData.delta.x : 0f, eventData.delta.y);
         }
 
         private void LateUpdate()
@@ -221,7 +178,7 @@ namespace UnityEngine.UI
             {
                 Bounds(out Rect c, out Rect v);
                 content.anchoredPosition += new Vector2(horizontal ? Offset(c.xMin, c.xMax, v.xMin, v.xMax, content.pivot.x) : 0f,
-                    vertical ? Offset(c.yMin, c.yMax, v.yMin, v.yMax, content.pivot.y) : 0f);
+                    Offset(c.yMin, c.yMax, v.yMin, v.yMax, content.pivot.y));
             }
             if (content.anchoredPosition != _seen)
             {
@@ -251,11 +208,10 @@ namespace UnityEngine.UI
         public float minHeight { get; set; } = -1f;
         public float preferredWidth { get; set; } = -1f;
         public float preferredHeight { get; set; } = -1f;
-        public float flexibleWidth { get; set; } = -1f;
-        public float flexibleHeight { get; set; } = -1f;
 
+        // No flexible size (-1): the element leaves it to the others.
         internal float Get(int axis, int kind) => kind == 0 ? (axis == 0 ? minWidth : minHeight)
-            : kind == 1 ? (axis == 0 ? preferredWidth : preferredHeight) : axis == 0 ? flexibleWidth : flexibleHeight;
+            : kind == 1 ? (axis == 0 ? preferredWidth : preferredHeight) : -1f;
     }
 
     public class ContentSizeFitter : UIBehaviour
@@ -418,49 +374,9 @@ namespace UnityEngine.UI
         internal override bool Vertical => true;
     }
 
-    /// <summary>Cells of one size in rows from the top left, as many to a row as fit or as fixed.</summary>
-    public class GridLayoutGroup : LayoutGroup
-    {
-        public enum Constraint { Flexible, FixedColumnCount }
-
-        public Vector2 cellSize { get; set; } = new Vector2(100f, 100f);
-        public Vector2 spacing { get; set; }
-        public Constraint constraint { get; set; }
-        public int constraintCount { get; set; } = 2;
-
-        private int Columns() => Math.Max(1, constraint == Constraint.FixedColumnCount ? constraintCount
-            : (int)Math.Floor((Self.rect.width - padding.horizontal + spacing.x + 0.001f) / (cellSize.x + spacing.x)));
-
-        private float Span(int axis, int cells) => cells * (cellSize[axis] + spacing[axis]) - spacing[axis];
-
-        internal override float Total(int axis, int kind)
-        {
-            int n = Kids().Count;
-            if (kind == 2)
-                return -1f;
-            if (axis == 1)
-                return Pad(1) + Span(1, (int)Math.Ceiling(n / (float)Columns()));
-            int columns = constraint == Constraint.FixedColumnCount ? constraintCount : kind == 0 ? 1 : (int)Math.Ceiling(Math.Sqrt(n));
-            return Pad(0) + Span(0, columns);
-        }
-
-        internal override void Place()
-        {
-            List<RectTransform> kids = Kids();
-            int columns = Math.Max(1, Math.Min(Columns(), kids.Count)), rows = (int)Math.Ceiling(kids.Count / (float)columns);
-            float x = Start(0, Span(0, columns)), y = Start(1, Span(1, rows));
-            for (int i = 0; i < kids.Count; i++)
-            {
-                Set(kids[i], 0, x + i % columns * (cellSize.x + spacing.x), cellSize.x);
-                Set(kids[i], 1, y + i / columns * (cellSize.y + spacing.y), cellSize.y);
-            }
-        }
-    }
-
     public static class LayoutUtility
     {
         public static float GetPreferredWidth(RectTransform rect) => Size(rect, 0, 1);
-        public static float GetPreferredHeight(RectTransform rect) => Size(rect, 1, 1);
 
         internal static float Size(RectTransform rect, int axis, int kind) => kind == 1 ? Math.Max(Get(rect, axis, 0), Get(rect, axis, 1)) : Get(rect, axis, kind);
 

@@ -173,8 +173,6 @@ public class Localization
     /// <summary>Each $token the table knows becomes its words; others stay as they are.</summary>
     public string Localize(string text) => Regex.Replace(text, @"\$(\w+)", token => m_words.TryGetValue(token.Groups[1].Value, out string words) ? words : token.Value);
 
-    public void AddWord(string key, string words) => m_words[key] = words;
-
     public string GetSelectedLanguage() => m_language;
 
     public void SetLanguage(string language)
