@@ -370,7 +370,7 @@ public sealed class Session
             Transform badge = icon ? icon.transform.Find("LanrorioBadge") : null;
             Minimap.PinNameData label = p.m_NamePinData;
             v.Add($"pin: {(string.IsNullOrEmpty(p.m_name) ? "-" : p.m_name)} | {TypeName(p.m_type)} | at {Xz(p.m_pos)} | "
-                + (!icon ? "not drawn yet" : p.m_uiElement.gameObject.activeSelf ? "shown at " + Xy(icon.transform.position) : "hidden")
+                + (!icon ? (RectTransformUtility.RectangleContainsScreenPoint(Map.m_mapImageLarge.rectTransform, Map.WorldToScreenPoint(p.m_pos)) ? "not drawn yet" : "outside the view") : p.m_uiElement.gameObject.activeSelf ? "shown at " + Xy(icon.transform.position) : "hidden")
                 + (icon ? $" | #{ColorUtility.ToHtmlStringRGB(icon.color)} alpha {icon.color.a:0.00}" : "")
                 + (icon && icon.transform.localScale.x != 1f ? $" | scale {icon.transform.localScale.x:0.0#}" : "")
                 + (label != null && label.PinNameRectTransform.gameObject.activeSelf ? $" | label \"{Plain(label.PinNameText.text)}\"" : " | no label")

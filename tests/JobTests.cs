@@ -35,6 +35,9 @@ public class JobTests : Fixture
     [Fact]
     public void Job02_Clusters_FormWithBadge_MixByTier_SplitOnZoom_OffShowsAll()
     {
+        // A cluster outside the view comes first: its marker is gone, and the pins after it are still drawn.
+        for (int z = 0; z <= 20; z += 10)
+            Auto(PinCategory.Ore, "Tin", 3000, z);
         Auto(PinCategory.Ore, "Copper", 100, 100);
         Auto(PinCategory.Ore, "Copper", 130, 100);
         Auto(PinCategory.Ore, "Copper", 115, 120);
@@ -42,6 +45,7 @@ public class JobTests : Fixture
         int Hidden() => Session.View().Count(l => l.StartsWith("pin: Copper") && l.Contains("| hidden"));
         Run("map");
         Assert.Contains("badge 3 ring #D9D1BD", Seen);
+        Assert.Contains("pin: Tin | OreTin | at 3000,0 | outside the view", Seen);
         Assert.Equal(2, Hidden());
         Run("set MixedCategoryClusters true");
         Assert.Contains("badge 4 ring #73BFCC", Seen);

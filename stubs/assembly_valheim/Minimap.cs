@@ -237,8 +237,9 @@ public class Minimap : MonoBehaviour
         return new Vector3((u - 0.5f) * WorldSize, 0f, (v - 0.5f) * WorldSize);
     }
 
-    // Every pin gets its icon and name laid out and shown again each frame; sprites and name texts
-    // are set when a pin's elements are made and again after m_pinUpdateRequired.
+    // Every pin in view gets its icon and name laid out and shown again each frame; sprites and name
+    // texts are set when a pin's elements are made and again after m_pinUpdateRequired. A pin
+    // outside the view loses its elements, and gets new ones when it comes back.
     [MethodImpl(MethodImplOptions.NoInlining)]
     public void UpdatePins()
     {
@@ -247,6 +248,12 @@ public class Minimap : MonoBehaviour
         Rect rect = m_mapImageLarge.rectTransform.rect;
         foreach (PinData pin in m_pins)
         {
+            Vector2 at = MapLocal(pin.m_pos);
+            if (Mathf.Abs(at.x) > rect.width * 0.5f || Mathf.Abs(at.y) > rect.height * 0.5f)
+            {
+                DestroyMarker(pin);
+                continue;
+            }
             bool made = pin.m_uiElement == null;
             if (made)
             {
@@ -270,14 +277,12 @@ public class Minimap : MonoBehaviour
                 pin.m_iconElement.sprite = GetSprite(pin.m_type) ?? pin.m_icon;
                 pin.m_NamePinData.PinNameText.text = Localization.instance.Localize(pin.m_name ?? "");
             }
-            Vector2 at = MapLocal(pin.m_pos);
-            bool inside = Mathf.Abs(at.x) <= rect.width * 0.5f && Mathf.Abs(at.y) <= rect.height * 0.5f;
             pin.m_uiElement.anchoredPosition = at;
             pin.m_uiElement.localScale = Vector3.one;
-            pin.m_uiElement.gameObject.SetActive(inside);
+            pin.m_uiElement.gameObject.SetActive(true);
             pin.m_iconElement.color = pin.m_checked ? new Color(0.5f, 0.5f, 0.5f, 1f) : Color.white;
             pin.m_NamePinData.PinNameRectTransform.anchoredPosition = at + new Vector2(0f, -m_pinSizeLarge * 0.5f - 12f);
-            pin.m_NamePinData.PinNameRectTransform.gameObject.SetActive(inside && !string.IsNullOrEmpty(pin.m_name));
+            pin.m_NamePinData.PinNameRectTransform.gameObject.SetActive(!string.IsNullOrEmpty(pin.m_name));
         }
     }
 
@@ -293,12 +298,23 @@ public class Minimap : MonoBehaviour
 
     public void RemovePin(PinData pin)
     {
-        if (m_pins.Remove(pin) && pin.m_uiElement != null)
+        if (m_pins.Remove(pin))
+        {
+            DestroyMarker(pin);
+        }
+        m_pinUpdateRequired = true;
+    }
+
+    private static void DestroyMarker(PinData pin)
+    {
+        if (pin.m_uiElement != null)
         {
             Destroy(pin.m_uiElement.gameObject);
             Destroy(pin.m_NamePinData.PinNameRectTransform.gameObject);
         }
-        m_pinUpdateRequired = true;
+        pin.m_uiElement = null;
+        pin.m_iconElement = null;
+        pin.m_NamePinData = null;
     }
 
     public PinData GetClosestPin(Vector3 pos, float radius, bool mustBeVisible = true)
