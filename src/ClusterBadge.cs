@@ -210,8 +210,7 @@ internal static class ClusterSpiderfy
     public static bool IsOpen => _root != null && _root.activeSelf;
 
     /// <summary>Fan out only when the click action is Spiderfy and the clump has at most the
-    /// configured number of members.</summary>
-    /// <summary>Spiderfying a cluster of forty pins would blot out the whole map,
+    /// configured number of members. Spiderfying a cluster of forty pins would blot out the whole map,
     /// so groups larger than the configured limit are not spread.</summary>
     public static bool Wants(int members) => Plugin.ClusterClickAction.Value == ClusterClick.Spiderfy
         && Plugin.SpiderfyMaxPins.Value >= members;
@@ -219,10 +218,9 @@ internal static class ClusterSpiderfy
     /// <summary>
     /// Spread the clump open around its leader: each member on its own pick, joined by a leg to
     /// its own spot. A pick closes the fan and focuses that member.
+    /// The pins behind can then be reached. Does nothing when the pin is not part of a group or has
+    /// no icon.
     /// </summary>
-    /// <summary>Spiders the group out round its leader so the pins behind can
-    /// be reached. Does nothing when the pin is not part of a group or has no
-    /// icon.</summary>
     public static void Open(Minimap map, PinData leader)
     {
         var group = Clusters.GroupOf(leader);
@@ -398,8 +396,8 @@ internal static class ClusterSpiderfy
         return false;
     }
 
-    /// <summary>Leg and pick objects are pooled separately and created with the given components.</summary>
-    /// <summary>Keeps objects between opens so another one does not have to be
+    /// <summary>Leg and pick objects are pooled separately and created with the given components.
+    /// Keeps objects between opens so another one does not have to be
     /// built for this.</summary>
     private static RectTransform Get(List<GameObject> pool, string name, int i, params Type[] parts)
     {

@@ -26,13 +26,9 @@ namespace NormeNia
         private static TextMeshProUGUI _more;
         private static readonly Row[] Lines = new Row[Rows];
 
-        /// <summary>Fills and shows the breakdown beside a hovered cluster; false when there is nothing
-        /// to show or the inspector already is. Positioning happens per frame from the hover update.</summary>
-        /// <remarks>
-        /// Builds the hover summary for a cluster leader and returns false when nothing was shown
+        /// <summary>Fills and shows the breakdown beside a hovered cluster; false when nothing was shown
         /// (inspector open, leader not clustered, or the panel could not be built), so the caller
-        /// can fall back to the normal pin tooltip.
-        /// </remarks>
+        /// can fall back to the normal pin tooltip. Positioning happens per frame from the hover update.</summary>
         public static bool Show(Minimap.PinData leader, Transform root)
         {
             var group = Clusters.GroupOf(leader);

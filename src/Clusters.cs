@@ -8,8 +8,7 @@ namespace NormeNia
     /// <summary>
     /// Clusters our own indexed pins that pile up on the large map, so several pins close together
     /// become one icon saying how many pins are there and of what kinds, read off on hover. The world's
-    /// pins, temporary ones and those placed by others are never touched.
-    /// On-screen pin clustering. Dense regions show one pin plus a count; clicking it zooms in,
+    /// pins, temporary ones and those placed by others are never touched. Clicking that icon zooms in,
     /// opens the inspector, or spreads the members out, depending on the cluster click action.
     /// </summary>
     internal static class Clusters

@@ -9,8 +9,8 @@ using UnityEngine.UI;
 
 namespace NormeNia
 {
-    /// <summary>A colour wheel and brightness slider, laid side by side so the menu stays short.
-    /// The colour wheel used when tinting a pin.
+    /// <summary>The colour wheel used when tinting a pin: a colour wheel and brightness slider,
+    /// laid side by side so the menu stays short.
     ///
     /// A conic hue wheel, the black-to-colour brightness bar, five recents
     /// remembered between sessions, and the "ORIGINAL" tile for no tint. Builds its
@@ -230,9 +230,8 @@ namespace NormeNia
         private static bool _recentLoaded;
         private static string RecentPath => Path.Combine(Paths.ConfigPath, "carturpins_recent_colours.txt");
 
-        /// <summary>Records a colour so the menu can offer it back.</summary>
-        /// <summary>Puts a colour at the front of the recent ones, newest first, and
-        /// saves them as RGB.</summary>
+        /// <summary>Records a colour so the menu can offer it back: puts it at the front of the
+        /// recent ones, newest first, and saves them as RGB.</summary>
         public static void Remember(int code)
         {
             // Zero means the original colour and is never recorded.

@@ -10,12 +10,6 @@ using UnityEngine;
 
 namespace NormeNia
 {
-    // Shows the settings' descriptions in the chosen language. Each setting keeps one permanent
-    // internal key in the .cfg value column (what the mod reads); the text above it - the
-    // description and, in Configuration Manager, the label - comes from the language's
-    // settings texts when a translation of them exists. Changing Language switches the text.
-    // The actual description lives in a BackingField that BepInEx and Configuration Manager read
-    // on every scan, so replacing it here is what drives both the .cfg and the settings window.
     /// <summary>
     /// Wording and behaviour of the in-game settings, on top of what BepInEx creates.
     ///
@@ -26,7 +20,12 @@ namespace NormeNia
     ///
     /// Renaming has a hard limit: the section and key inside the config file are
     /// never changed, or the mod would lose the values saved inside it.
+    /// The values keep their internal words too, which is what the mod reads.
     /// Everything shown is a card on top of that.
+    ///
+    /// The description lives in a backing field that BepInEx and Configuration Manager read on
+    /// every scan, so replacing it here, again whenever the language changes, drives both the .cfg
+    /// and the settings window.
     /// </summary>
     internal static class ConfigText
     {

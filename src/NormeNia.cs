@@ -45,7 +45,7 @@ namespace NormeNia
                 return false;
             }
 
-            if (!MapIconPicker.PointerOverUi() && !PinEditor.PointerOverPanel()
+            if (!MapIconPicker.PointerOverPanel() && !PinEditor.PointerOverPanel()
                 && !ClusterInspector.PointerOver())
             {
                 return true;
@@ -282,6 +282,35 @@ namespace NormeNia
             }
 
             PinPlacer.PinHome(spawn, "Home");
+        }
+    }
+
+    // The large map's per-frame work that the game's own Update drives: the fan, the inspector,
+    // the key hints, and the setup and hiding keys, which are left alone while a text field types.
+    [HarmonyPatch(typeof(Minimap), "Update")]
+    internal static class Patch_Minimap_Update
+    {
+        private static void Postfix(Minimap __instance)
+        {
+            ClusterSpiderfy.Tick(__instance);
+            ClusterInspector.Tick();
+            MapHints.Tick(__instance);
+            if (__instance.m_mode != Minimap.MapMode.Large || Minimap.InTextInput())
+            {
+                return;
+            }
+            if (Plugin.SetupKey.Value.IsDown())
+            {
+                SetupMenu.Open();
+            }
+            if (Plugin.HidePinsKey.Value.IsDown())
+            {
+                PinHiding.Cycle = (PinHiding.Shown)(((int)PinHiding.Cycle + 1) % 4);
+            }
+            if (Plugin.HideLabelsKey.Value.IsDown())
+            {
+                PinHiding.LabelsHidden = !PinHiding.LabelsHidden;
+            }
         }
     }
 

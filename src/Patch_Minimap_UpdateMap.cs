@@ -7,9 +7,9 @@ using BepInEx.Configuration;
 
 namespace NormeNia
 {
-    // Smooth map zoom: the prefix moves the zoom part of the way to where the wheel put it, and
-    // the finalizer clears the flag however the update ended.
     /// <summary>
+    /// Smooth map zoom: the prefix moves the zoom part of the way to where the wheel put it, and
+    /// the finalizer clears the flag however the update ended.
     /// This prefix runs before UpdateMap each frame, so the base reads the zoom and offset set
     /// here.
     /// </summary>

@@ -1,5 +1,3 @@
-using HarmonyLib;
-
 namespace NormeNia
 {
     // Which pins the large map shows (HidePinsKey steps All, Yours, Auto, None) and whether their
@@ -17,34 +15,5 @@ namespace NormeNia
 
         public static Shown Cycle;
         public static bool LabelsHidden;
-    }
-
-    // The large map's per-frame work that the game's own Update drives: the fan, the inspector,
-    // the key hints, and the setup and hiding keys, which are left alone while a text field types.
-    [HarmonyPatch(typeof(Minimap), "Update")]
-    internal static class Patch_Minimap_Update
-    {
-        private static void Postfix(Minimap __instance)
-        {
-            ClusterSpiderfy.Tick(__instance);
-            ClusterInspector.Tick();
-            MapHints.Tick(__instance);
-            if (__instance.m_mode != Minimap.MapMode.Large || Minimap.InTextInput())
-            {
-                return;
-            }
-            if (Plugin.SetupKey.Value.IsDown())
-            {
-                SetupMenu.Open();
-            }
-            if (Plugin.HidePinsKey.Value.IsDown())
-            {
-                PinHiding.Cycle = (PinHiding.Shown)(((int)PinHiding.Cycle + 1) % 4);
-            }
-            if (Plugin.HideLabelsKey.Value.IsDown())
-            {
-                PinHiding.LabelsHidden = !PinHiding.LabelsHidden;
-            }
-        }
     }
 }

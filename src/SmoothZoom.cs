@@ -6,10 +6,8 @@ using UnityEngine;
 namespace NormeNia
 {
     // Eases the large map's zoom towards where the wheel put it, optionally keeping the point
-    // under the cursor in place, and pans smoothly to a chosen spot.
-    // The wheel moves a zoom target, and the zoom glides toward it instead of
-    // stepping there in one go. This runs before Minimap.UpdateMap reads the
-    // zoom, and the map offset is nudged alongside so the point under the
+    // under the cursor in place, and pans smoothly to a chosen spot. This runs before
+    // Minimap.UpdateMap reads the zoom, and the map offset is nudged alongside so the point under the
     // cursor, or a point being focused on, lands where it belongs.
     internal static class SmoothZoom
     {

@@ -5,8 +5,8 @@ using UnityEngine;
 
 namespace NormeNia
 {
-    // Things whose pin follows them (boats, carts, tames), by name with their last spot, for the
-    // current world. Written on quitting, dropped with the world.
+    // Tracked pins of the current world, by name with their last spot. Written on quitting,
+    // dropped with the world.
     internal static class Trackers
     {
         private static readonly Dictionary<string, Vector3> Tracked = new Dictionary<string, Vector3>();

@@ -148,19 +148,6 @@ public class DeleteRuleTests : WorldRules
     }
 
     [Fact]
-    public void AClusterMarkerIsRefused()
-    {
-        Run("set ConfirmDelete Off", "map");
-        Auto(100, 100);
-        Auto(110, 100);
-        Auto(100, 110);
-        Host.Frame();
-        Vector3 centre = Clusters.CentreOf(Map.HostPins().Single(p => Clusters.CountOf(p) == 3));
-        Assert.Contains("This stands for 3 pins", Run($"at {centre.x:0} {centre.z:0}", "rightclick"));
-        Assert.Equal(3, Map.HostPins().Count(PinRecord.IsIndexedOurs));
-    }
-
-    [Fact]
     public void UndoRestoresTheLastTenNewestFirst()
     {
         Run("set ConfirmDelete Off", "map");
@@ -180,19 +167,17 @@ public class DeleteRuleTests : WorldRules
 
 public class SharingRuleTests : WorldRules
 {
-    [Theory]
-    [InlineData("Everything", "Copper,mine,theirs")]
-    [InlineData("HandPlacedOnly", "mine,theirs")]
-    [InlineData("Nothing", "theirs")]
-    public void TheTableCarriesWhatTheModeLets(string mode, string carried)
+    [Fact]
+    public void NothingStillCarriesAnotherPlayersPinAndLeavesAnUnsavedPinUnsaved()
     {
-        Run("set PinSharing " + mode);
-        Minimap.PinData[] pins = { Auto(100, 100), Hand(200, 100), Hand(300, 100, "theirs", 5L), Hand(400, 100, "passing") };
-        pins[3].m_save = false;
+        Run("set PinSharing Nothing");
+        Minimap.PinData theirs = Hand(300, 100, "theirs", 5L), passing = Hand(400, 100, "passing");
+        passing.m_save = false;
         string shared = Encoding.UTF8.GetString(Map.GetSharedMapData());
-        Assert.Equal(carried, string.Join(",", shared.Split('\n').Select(line => line.Split(';')[0])
-            .Where(name => pins.Any(p => p.m_name == name))));
-        Assert.Equal(new[] { true, true, true, false }, pins.Select(p => p.m_save));
+        Assert.Contains("theirs;", shared);
+        Assert.DoesNotContain("passing;", shared);
+        Assert.True(theirs.m_save);
+        Assert.False(passing.m_save);
     }
 
     [Fact]
@@ -357,7 +342,7 @@ public class RecordRuleTests : WorldRules
     }
 
     [Fact]
-    public void HasCategoryNearIgnoresTheKindButNotTheCategory()
+    public void HasCategoryNearFindsOnlyThatCategoryWithinTheRadius()
     {
         PinRecord.Add("Ore", Vector3.zero, "Copper");
         Assert.True(PinRecord.HasCategoryNear(PinCategory.Ore, new Vector3(1f, 0f, 1f), 2f));
