@@ -91,7 +91,8 @@ namespace NormeNia
             _title.text = string.Format("<color=#C79452>{0} pins</color>{1}", Clusters.CountOf(leader), Breakdown(leader));
             // The search listener refilters only while open; the direct Refilter covers a hidden
             // panel or an unchanged text.
-            _search.text = string.Empty;
+            if (_search != null)
+                _search.text = string.Empty;
             Refilter();
 
             _panel.SetActive(true);

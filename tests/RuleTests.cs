@@ -6,6 +6,7 @@ using System.Linq;
 using System.Text;
 using BepInEx.Configuration;
 using NormeNia.Example;
+using TMPro;
 using UnityEngine;
 using Xunit;
 
@@ -108,6 +109,21 @@ public class ClusterRuleTests : WorldRules
         Assert.Equal(biggest, Biggest);
         Assert.Equal(1, Clusters.CountOf(altar));
         Assert.Equal(mixed, Map.HostPins().Any(Clusters.IsMixed));
+    }
+
+    [Fact]
+    public void InspectorOpensWithoutASearchBoxOnAMapWithoutANameInput()
+    {
+        Run("map");
+        Auto(100, 100);
+        Auto(110, 100);
+        Auto(100, 110);
+        Host.Frame();
+        TMP_InputField input = Map.m_nameInput;
+        Map.m_nameInput = null;
+        ClusterInspector.Open(Map, Map.HostPins().Single(p => Clusters.CountOf(p) == 3));
+        Map.m_nameInput = input;
+        Assert.Equal(3, Session.View().Count(l => l.Contains("Row: Copper | Ore")));
     }
 }
 
