@@ -126,8 +126,20 @@ namespace NormeNia
                 // Either one alone when the other is empty.
                 string tip = string.IsNullOrEmpty(plain) ? visible : string.IsNullOrEmpty(visible) ? plain : plain + "\n\n" + visible;
 
+                // What the page currently offers about this setting, whoever last wrote it.
+                ConfigurationManagerAttributes offered = null;
+                // Read from the current description, last Manager tag winning, so Browsable and
+                // ReadOnly set since the last Apply survive a language change.
+                foreach (object tag in entry.Description.Tags)
+                    if (tag is ConfigurationManagerAttributes column) offered = column;
+                ConfigurationManagerAttributes authored = null;
+                foreach (object tag in english.Tags)
+                    if (tag is ConfigurationManagerAttributes column) authored = column;
+
                 // Back to the author's own text, when nothing translates this one.
-                if (tip == english.Description && string.IsNullOrEmpty(presented) && string.IsNullOrEmpty(heading) && !choices)
+                // A Browsable or ReadOnly set since the last Apply takes the copy below, which keeps it.
+                if (tip == english.Description && string.IsNullOrEmpty(presented) && string.IsNullOrEmpty(heading) && !choices
+                    && offered?.Browsable == authored?.Browsable && offered?.ReadOnly == authored?.ReadOnly)
                 {
                     // Reference comparison: only counts when a translated description had replaced
                     // the original.
@@ -135,12 +147,6 @@ namespace NormeNia
                     continue;
                 }
 
-                // What the page currently offers about this setting, whoever last wrote it.
-                ConfigurationManagerAttributes offered = null;
-                // Read from the current description, last Manager tag winning, so Browsable and
-                // ReadOnly set since the last Apply survive a language change.
-                foreach (object tag in entry.Description.Tags)
-                    if (tag is ConfigurationManagerAttributes column) offered = column;
                 // The original tags are only read: the new description gets a copy,
                 // with its own copy of the Manager tag.
                 List<object> changedAttributes = new List<object>();

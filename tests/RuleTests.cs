@@ -312,6 +312,14 @@ public class SettingsTextRuleTests : WorldRules
         Assert.Null(Tag(Entry("03 Clusters", "ClusterClickAction"))?.CustomDrawer);
         Assert.StartsWith(ConfigPlain.English["ClusterPins"] + "\n\n", pins.Description.Description);
         Assert.DoesNotContain("Lang.", pins.Description.Description);
+
+        // A flag set through TagOf after an Apply outlives the next Apply of a setting with no sentence to translate.
+        ConfigEntryBase unsaid = new ConfigFile(Path.Combine(Dir, "own.cfg"), new BepInEx.BepInPlugin("own", "Own", "1")).Bind("01 General", "Unsaid", 1, new ConfigDescription("Mine."));
+        ConfigText.Apply(unsaid.ConfigFile, "English");
+        ConfigText.TagOf(unsaid).ReadOnly = true;
+        ConfigText.Apply(unsaid.ConfigFile, "English");
+        Assert.True(Tag(unsaid)?.ReadOnly);
+        Assert.Equal("Mine.", unsaid.Description.Description);
     }
 
     [Fact]
