@@ -631,6 +631,10 @@ namespace NormeNia
                 if (settings != null)
                     settings.Enabled.Value = _pages.SelectMany(p => p.Items)
                         .Any(i => i.IsKind && i.Category == category && i.On);
+                // Every subtype switch then takes what the menu showed, so one left on under the
+                // disabled kind does not get pins unticked.
+                foreach (Item kind in _pages.SelectMany(p => p.Items).Where(i => i.IsKind && i.Category == category))
+                    kind.Entry.Value = kind.On;
             }
         }
 

@@ -321,6 +321,11 @@ public class JobTests : Fixture
         Assert.False(Plugin.KindSwitch(PinCategory.Ore, "Copper").Value);
         Run("drawer OpenSetup Open setup menu");
         Assert.Contains("Panel: Hugin's map", Seen);
+        // Under a disabled kind, ticking one subtype leaves the unticked ones off though their switches were on.
+        Run("ui Not now", "set Ore Enabled false", "drawer OpenSetup Open setup menu", "ui Next", "ui Row#3");
+        Run(Enumerable.Repeat("ui Next", 7).Append("ui Done").ToArray());
+        Assert.True(Plugin.SettingsFor(PinCategory.Ore).Enabled.Value && Plugin.KindSwitch(PinCategory.Ore, "Iron").Value);
+        Assert.False(Plugin.KindSwitch(PinCategory.Ore, "Tin").Value);
         new Session(Dir).Run("spawn");
         Assert.False(Raven.IsInstantiated());
     }
