@@ -60,7 +60,7 @@ internal static class MapHints
 
         var hideKey = KeyName(Plugin.HidePinsKey.Value.MainKey);
         if (_hideKey != null && _hideKey.text != hideKey)
-            _hideKey.text = hideKey;
+            SetCap(_hideKey, hideKey);
 
         var labels = PinHiding.LabelsHidden ? "Labels Off" : "Labels On";
         if (_labelsLabel != null && _labelsLabel.text != labels)
