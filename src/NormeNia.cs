@@ -198,14 +198,14 @@ namespace NormeNia
         {
             // Un-picking is ignored. So is a plant with a respawn time above zero, whose pin stays
             // because the plant comes back.
-            if (!picked || (UnityEngine.Object)__instance == (UnityEngine.Object)null
+            if (!picked || __instance == null
                 || __instance.m_respawnTimeMinutes > 0f)
             {
                 return;
             }
             // With no recorded pins there is nothing to forget, so the hash and subtype lookup are
             // skipped.
-            if ((UnityEngine.Object)Minimap.instance == (UnityEngine.Object)null || PinRecord.Count == 0)
+            if (Minimap.instance == null || PinRecord.Count == 0)
             {
                 return;
             }
@@ -217,7 +217,7 @@ namespace NormeNia
 
             if (PinRecord.Forget(PinCategory.Pickable, pos, Underfoot, subtype))
             {
-                Plugin.Log.LogInfo((object)(subtype ?? "Pickable")
+                Plugin.Log.LogInfo((subtype ?? "Pickable")
                     + " pin at " + pos.x.ToString("F0") + "," + pos.z.ToString("F0")
                     + " removed - picked, and it does not respawn.");
             }
@@ -230,11 +230,11 @@ namespace NormeNia
     {
         private static void Postfix(PickableItem __instance, bool __result)
         {
-            if (!__result || (UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (!__result || __instance == null)
             {
                 return;
             }
-            if ((UnityEngine.Object)Minimap.instance == (UnityEngine.Object)null || PinRecord.Count == 0)
+            if (Minimap.instance == null || PinRecord.Count == 0)
             {
                 return;
             }
@@ -247,7 +247,7 @@ namespace NormeNia
             // The 2-unit radius here is the same as `Underfoot` for picked plants.
             if (PinRecord.Forget(PinCategory.Pickable, pos, 2f, subtype))
             {
-                Plugin.Log.LogInfo((object)(subtype ?? "Item")
+                Plugin.Log.LogInfo((subtype ?? "Item")
                     + " pin at " + pos.x.ToString("F0") + "," + pos.z.ToString("F0")
                     + " removed - picked up.");
             }
@@ -260,9 +260,9 @@ namespace NormeNia
     {
         private static void Postfix(Bed __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null
-                || (UnityEngine.Object)Player.m_localPlayer == (UnityEngine.Object)null
-                || (UnityEngine.Object)Game.instance == (UnityEngine.Object)null)
+            if (__instance == null
+                || Player.m_localPlayer == null
+                || Game.instance == null)
             {
                 return;
             }
@@ -337,7 +337,7 @@ namespace NormeNia
             Minimap.PinType looted = PinPlacer.LootedChestType();
             foreach (Minimap.PinData pin in pins)
             {
-                if (pin == null || (UnityEngine.Object)pin.m_iconElement == (UnityEngine.Object)null)
+                if (pin == null || pin.m_iconElement == null)
                 {
                     continue;
                 }
@@ -408,8 +408,8 @@ namespace NormeNia
             string boss = Subtypes.Match(Subtypes.Bosses, pinName, locationName);
             if (boss == null)
             {
-                Plugin.Log.LogInfo((object)("Revealed '" + locationName + "' as '" + pinName
-                    + "' - no boss matched, left to vanilla."));
+                Plugin.Log.LogInfo("Revealed '" + locationName + "' as '" + pinName
+                    + "' - no boss matched, left to vanilla.");
             }
             return boss;
         }
@@ -436,7 +436,7 @@ namespace NormeNia
 
         private static bool Prefix(Minimap __instance, Vector3 pos, string name, bool showMap, ref bool __result)
         {
-            if ((UnityEngine.Object)Player.m_localPlayer == (UnityEngine.Object)null)
+            if (Player.m_localPlayer == null)
             {
                 return true;
             }
@@ -591,19 +591,19 @@ namespace NormeNia
                 return true;
             }
 
-            Plugin.Log.LogWarning((object)"TombStone.GiveBoost not found - death pins will not clear themselves. Everything else still works.");
+            Plugin.Log.LogWarning("TombStone.GiveBoost not found - death pins will not clear themselves. Everything else still works.");
             return false;
         }
 
         private static void Prefix(TombStone __instance)
         {
-            if ((UnityEngine.Object)__instance == (UnityEngine.Object)null)
+            if (__instance == null)
             {
                 return;
             }
 
             ZNetView nview = __instance.GetComponent<ZNetView>();
-            if ((UnityEngine.Object)nview == (UnityEngine.Object)null || !nview.IsValid())
+            if (nview == null || !nview.IsValid())
             {
                 return;
             }
