@@ -181,7 +181,7 @@ namespace NormeNia
             _content.sizeDelta = new Vector2(0f, Shown.Count * RowH);
 
             // The panel fits the rows that are shown, up to Visible of them; the rest scroll.
-            _rect.sizeDelta = new Vector2(Width, HeaderH + SearchH + Mathf.Max(1, Mathf.Min(Shown.Count, Visible)) * RowH + 8f);
+            _rect.sizeDelta = new Vector2(Width, HeaderH + SearchH + Mathf.Max(1, Mathf.Min(Shown.Count, Visible)) * RowH + Pad);
             _content.anchoredPosition = Vector2.zero;
             // Forced because the first row index may be unchanged while the entries behind it
             // changed.

@@ -192,7 +192,7 @@ namespace NormeNia
     internal static class Patch_Pickable_SetPicked
     {
         // How far from the picked plant a pin still counts as its pin.
-        private const float Underfoot = 2f;
+        internal const float Underfoot = 2f;
 
         private static void Postfix(Pickable __instance, bool picked)
         {
@@ -244,8 +244,7 @@ namespace NormeNia
             int prefab = Utils.GetPrefabName(go).GetStableHashCode();
             string subtype = PinPlacer.SubtypeFor(PinCategory.Pickable, prefab, go);
 
-            // The 2-unit radius here is the same as `Underfoot` for picked plants.
-            if (PinRecord.Forget(PinCategory.Pickable, pos, 2f, subtype))
+            if (PinRecord.Forget(PinCategory.Pickable, pos, Patch_Pickable_SetPicked.Underfoot, subtype))
             {
                 Plugin.Log.LogInfo((subtype ?? "Item")
                     + " pin at " + pos.x.ToString("F0") + "," + pos.z.ToString("F0")
