@@ -155,14 +155,13 @@ internal static class PinHover
             return;
         }
 
-        Vector2 icon = LabelCrowding.CursorIn(pin.m_iconElement);
-        ClusterPopup.Place(new Vector3(icon.x + CursorGap, icon.y - 8f, 0f));
+        Vector2 cursor = LabelCrowding.CursorIn(pin.m_iconElement);
+        ClusterPopup.Place(new Vector3(cursor.x + CursorGap, cursor.y - 8f, 0f));
         if (_tag == null || !_tag.gameObject.activeSelf)
         {
             return;
         }
 
-        Vector2 at = icon;
-        _tag.rectTransform.localPosition = new Vector3(at.x + CursorGap, at.y, 0f);
+        _tag.rectTransform.localPosition = new Vector3(cursor.x + CursorGap, cursor.y, 0f);
     }
 }
