@@ -19,8 +19,8 @@ namespace NormeNia
 
             // A loaded plugin whose GUID starts with this prefix means the pins stay untouched and
             // nothing is imported.
-            foreach (string loser in Chainloader.PluginInfos.Keys)
-                if (loser.StartsWith("xtav1m.", StringComparison.Ordinal)) return 0;
+            foreach (string guid in Chainloader.PluginInfos.Keys)
+                if (guid.StartsWith("xtav1m.", StringComparison.Ordinal)) return 0;
             // The stored text holds entries split by '|', each with four ';' fields: world UID,
             // category number, x, z.
             if (!player.m_customData.TryGetValue(Key, out string data) || string.IsNullOrEmpty(data)) return 0;

@@ -523,13 +523,13 @@ namespace NormeNia
             go.GetComponent<Button>().targetGraphic = image;
             go.GetComponent<Button>().onClick.AddListener(() => click());
 
-            var caption_ = new GameObject("Caption", typeof(RectTransform));
-            caption_.transform.SetParent(go.transform, false);
-            RectTransform captionRect = (RectTransform)caption_.transform;
+            var captionGo = new GameObject("Caption", typeof(RectTransform));
+            captionGo.transform.SetParent(go.transform, false);
+            RectTransform captionRect = (RectTransform)captionGo.transform;
             captionRect.anchorMin = Vector2.zero;
             captionRect.anchorMax = Vector2.one;
             captionRect.offsetMin = captionRect.offsetMax = Vector2.zero;
-            TextMeshProUGUI text = Fonts.AddLabel(caption_);
+            TextMeshProUGUI text = Fonts.AddLabel(captionGo);
             text.text = caption;
             text.fontSize = 14f;
             text.color = Text;

@@ -170,12 +170,12 @@ namespace NormeNia
             // The rail is left out of the layout and stretched along the top edge as a 2-pixel
             // band.
             rail.GetComponent<LayoutElement>().ignoreLayout = true;
-            var line2 = (RectTransform)rail.transform;
-            line2.anchorMin = new Vector2(0f, 1f);
-            line2.anchorMax = new Vector2(1f, 1f);
-            line2.pivot = new Vector2(0.5f, 1f);
-            line2.sizeDelta = new Vector2(0f, 2f);
-            line2.anchoredPosition = Vector2.zero;
+            var railRect = (RectTransform)rail.transform;
+            railRect.anchorMin = new Vector2(0f, 1f);
+            railRect.anchorMax = new Vector2(1f, 1f);
+            railRect.pivot = new Vector2(0.5f, 1f);
+            railRect.sizeDelta = new Vector2(0f, 2f);
+            railRect.anchoredPosition = Vector2.zero;
             rail.GetComponent<Image>().color = IconGrid.Bronze;
             rail.GetComponent<Image>().raycastTarget = false;
 

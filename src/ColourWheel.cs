@@ -294,19 +294,19 @@ namespace NormeNia
             tex.Apply();
             Sprite sprite = Sprite.Create(tex, new Rect(0, 0, WheelPixels, WheelPixels), new Vector2(0.5f, 0.5f), 100f);
 
-            GameObject half = new GameObject("Wheel", typeof(RectTransform), typeof(Image), typeof(WheelInput));
-            half.transform.SetParent(root, false);
-            RectTransform wheel = (RectTransform)half.transform;
+            GameObject wheelGo = new GameObject("Wheel", typeof(RectTransform), typeof(Image), typeof(WheelInput));
+            wheelGo.transform.SetParent(root, false);
+            RectTransform wheel = (RectTransform)wheelGo.transform;
             wheel.anchorMin = wheel.anchorMax = wheel.pivot = new Vector2(0f, 1f);
             wheel.anchoredPosition = new Vector2(2f, -2f);
             wheel.sizeDelta = new Vector2(WheelSize, WheelSize);
 
-            _wheel = half.GetComponent<Image>();
+            _wheel = wheelGo.GetComponent<Image>();
             _wheel.sprite = sprite;
-            half.GetComponent<WheelInput>().Owner = this;
+            wheelGo.GetComponent<WheelInput>().Owner = this;
 
             // Centre-anchored, so Refresh can place it as an offset from the wheel's middle.
-            _wheelMark = Ring(half.transform, 12f);
+            _wheelMark = Ring(wheelGo.transform, 12f);
 
             // ----- brightness, and the preview -------------------------------------
             float y = -2f;

@@ -84,11 +84,11 @@ namespace NormeNia
                 // On the general pages the language may replace the long
                 // description and the label of a setting.
                 bool general = Sections.IsGeneral(defn.Section);
-                string shortText = null;
+                string longText = null;
                 string presented = null;
                 if (general)
                 {
-                    table.TryGetValue("cfg." + defn.Key + ".desc", out shortText);
+                    table.TryGetValue("cfg." + defn.Key + ".desc", out longText);
                     table.TryGetValue("cfg." + defn.Key + ".name", out presented);
                 }
 
@@ -120,7 +120,7 @@ namespace NormeNia
                 if (entry.SettingType.IsEnum)
                     foreach (string name in Enum.GetNames(entry.SettingType))
                         choices = choices || Values.ContainsKey(defn.Key + "." + name);
-                string visible = string.IsNullOrEmpty(shortText) ? english.Description : shortText;
+                string visible = string.IsNullOrEmpty(longText) ? english.Description : longText;
                 // Plain sentence first, then the long text after a blank line, e.g. "Faster
                 // boats." and "Multiplies speed." become "Faster boats.\n\nMultiplies speed.".
                 // Either one alone when the other is empty.
@@ -131,10 +131,10 @@ namespace NormeNia
                 // Read from the current description, last Manager tag winning, so Browsable and
                 // ReadOnly set since the last Apply survive a language change.
                 foreach (object tag in entry.Description.Tags)
-                    if (tag is ConfigurationManagerAttributes column) offered = column;
+                    if (tag is ConfigurationManagerAttributes attrs) offered = attrs;
                 ConfigurationManagerAttributes authored = null;
                 foreach (object tag in english.Tags)
-                    if (tag is ConfigurationManagerAttributes column) authored = column;
+                    if (tag is ConfigurationManagerAttributes attrs) authored = attrs;
 
                 // Back to the author's own text, when nothing translates this one.
                 // A Browsable or ReadOnly set since the last Apply takes the copy below, which keeps it.
@@ -156,7 +156,7 @@ namespace NormeNia
                     // The Manager tag is copied so DispName, Category and CustomDrawer never land
                     // on the original tag; otherwise going back to English would keep the
                     // translated label.
-                    if (tag is ConfigurationManagerAttributes column) changedAttributes.Add(extra = column.Copy());
+                    if (tag is ConfigurationManagerAttributes attrs) changedAttributes.Add(extra = attrs.Copy());
                     else changedAttributes.Add(tag);
                 }
                 // Without existing attributes, a new one is needed to carry the translated

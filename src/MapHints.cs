@@ -198,14 +198,14 @@ internal static class MapHints
 
         // The click sprite moves into the group, after the "Shift" text.
         changeCap.transform.SetParent(shiftHint.transform, false);
-        var whole = (RectTransform)changeCap.transform;
-        whole.anchorMax = whole.anchorMin = new Vector2(0f, 0.5f);
-        whole.pivot = new Vector2(0.5f, 0.5f);
-        whole.sizeDelta = new Vector2(CapHeight, CapHeight);
+        var clickRect = (RectTransform)changeCap.transform;
+        clickRect.anchorMax = clickRect.anchorMin = new Vector2(0f, 0.5f);
+        clickRect.pivot = new Vector2(0.5f, 0.5f);
+        clickRect.sizeDelta = new Vector2(CapHeight, CapHeight);
         // The sprite's pivot is centred, so placing its centre at 7 + text + 2 + 15 (half of
         // CapHeight) puts its left edge right after the text's padding, matching the width worked
         // out for the cap.
-        whole.anchoredPosition = new Vector2(7f + textWidth + SpritePadding + 15f, 0f);
+        clickRect.anchoredPosition = new Vector2(7f + textWidth + SpritePadding + 15f, 0f);
         changeCap.transform.SetAsLastSibling();
         // Only the visual copy remains, so the sprite no longer catches clicks meant for the map.
         changeCap.raycastTarget = false;
@@ -254,29 +254,29 @@ internal static class MapHints
 
         // Where the strip may run from and to.
         ((RectTransform)map.m_largeRoot.transform).GetWorldCorners(Corners);
-        var edge = Corners[0].x + EdgeMargin * scale;
-        var right = Corners[2].x - EdgeMargin * scale;
+        var leftEdge = Corners[0].x + EdgeMargin * scale;
+        var rightEdge = Corners[2].x - EdgeMargin * scale;
         var panel = MapIconPicker.PanelRect;
         if (panel != null && panel.gameObject.activeInHierarchy)
         {
             panel.GetWorldCorners(Corners);
             // With the picker open, its left side becomes the right bound so the hints stay clear
             // of it.
-            right = Corners[0].x - EdgeMargin * scale;
+            rightEdge = Corners[0].x - EdgeMargin * scale;
         }
         _hints.GetWorldCorners(Corners);
         // Both shifts are world distances turned into the strip's local units, so they can be
         // added to its offsets.
-        var left = (edge - Corners[0].x) / scale;
-        var rightEdge = (right - Corners[2].x) / scale;
+        var leftShift = (leftEdge - Corners[0].x) / scale;
+        var rightShift = (rightEdge - Corners[2].x) / scale;
         // The strip is only moved when it is off by more than half a unit, which stops it being
         // nudged on every pass.
-        if (Mathf.Abs(left) > 0.5f || Mathf.Abs(rightEdge) > 0.5f)
+        if (Mathf.Abs(leftShift) > 0.5f || Mathf.Abs(rightShift) > 0.5f)
         {
-            _hints.offsetMin += new Vector2(left, 0f);
-            _hints.offsetMax += new Vector2(rightEdge, 0f);
+            _hints.offsetMin += new Vector2(leftShift, 0f);
+            _hints.offsetMax += new Vector2(rightShift, 0f);
         }
-        var width = (right - edge) / scale;
+        var width = (rightEdge - leftEdge) / scale;
 
         var entries = new List<RectTransform>();
         foreach (Transform entry in _row)
@@ -409,13 +409,13 @@ internal static class MapHints
         image.raycastTarget = false;
 
         // The text sits in its own child stretched over the face.
-        var text_ = new GameObject("Key", typeof(RectTransform));
-        text_.transform.SetParent(face.transform, false);
-        var textRect = (RectTransform)text_.transform;
+        var textGo = new GameObject("Key", typeof(RectTransform));
+        textGo.transform.SetParent(face.transform, false);
+        var textRect = (RectTransform)textGo.transform;
         textRect.anchorMin = Vector2.zero;
         textRect.anchorMax = Vector2.one;
         textRect.offsetMin = textRect.offsetMax = Vector2.zero;
-        var label = Fonts.AddLabel(text_);
+        var label = Fonts.AddLabel(textGo);
         label.text = text;
         label.fontSize = 18f;
         label.color = Color.white;

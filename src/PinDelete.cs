@@ -75,9 +75,9 @@ namespace NormeNia
                     return false;
                 }
 
-                bool ours2 = PinRecord.IsOursByName(pin);
+                bool ours = PinRecord.IsOursByName(pin);
                 DeleteConfirm mode = Plugin.ConfirmDelete.Value;
-                if (mode == DeleteConfirm.All || (mode == DeleteConfirm.AutoPinsOnly && ours2))
+                if (mode == DeleteConfirm.All || (mode == DeleteConfirm.AutoPinsOnly && ours))
                 {
                     // Confirmation needs the same PinData instance within the window. Unscaled
                     // time keeps the window running while the game is paused. Example: a click at
@@ -89,7 +89,7 @@ namespace NormeNia
                         _armed = pin;
                         _armedUntil = Time.unscaledTime + ConfirmWindow;
                         MessageHud.instance?.ShowMessage(MessageHud.MessageType.Center,
-                            "Right-click again to delete " + Labels.Localize(pin.m_name) + " (" + (ours2 ? "auto pin" : "your pin") + ")", 0, null, false, true);
+                            "Right-click again to delete " + Labels.Localize(pin.m_name) + " (" + (ours ? "auto pin" : "your pin") + ")", 0, null, false, true);
                         return false;
                     }
                 }

@@ -427,11 +427,11 @@ namespace NormeNia
             pages.Add(KindPage("Landmarks", PinCategory.Landmark));
             pages.Add(KindPage("Creature spawners", PinCategory.Spawner));
 
-            Page room = new Page { Title = "Everything else" };
+            Page others = new Page { Title = "Everything else" };
             foreach (PinCategory category in RowCategories)
-                AddCategory(room, category);
-            AddKinds(room, PinCategory.Trader, "Traders");
-            pages.Add(room);
+                AddCategory(others, category);
+            AddKinds(others, PinCategory.Trader, "Traders");
+            pages.Add(others);
 
             // Originals are taken once, after every page is built, so Save and ApplyColours can
             // compare against what the player saw when the menu opened.
@@ -876,29 +876,29 @@ namespace NormeNia
             // What a pin looks like when a kind has no colour of its own, and the
             // button that paints the pins already on the map the way new ones come out.
             Label(_grid, "Heading", 15f, Bronze, TextAlignmentOptions.BottomLeft, new Vector2(446f, -170f), new Vector2(TipWidth, 30f)).text = "PIN COLOURS";
-            var row2 = new GameObject("NewColours", typeof(RectTransform), typeof(Image), typeof(Button));
-            row2.transform.SetParent(_grid, false);
-            var rt2 = (RectTransform)row2.transform;
-            rt2.anchorMin = rt2.anchorMax = rt2.pivot = new Vector2(0f, 1f);
-            rt2.anchoredPosition = new Vector2(446f, -204f);
-            rt2.sizeDelta = new Vector2(TipWidth, 32f);
-            row2.GetComponent<Image>().color = RowRest;
-            row2.GetComponent<Button>().transition = Selectable.Transition.None;
-            row2.GetComponent<Button>().onClick.AddListener(() => { _newColours = !_newColours; Refresh(); });
-            row2.AddComponent<HoverFx>().Bind(row2.GetComponent<Image>(), RowRest, RowHover, 1.02f);
-            IconGrid.SlotSounds(row2);
+            var colourRow = new GameObject("NewColours", typeof(RectTransform), typeof(Image), typeof(Button));
+            colourRow.transform.SetParent(_grid, false);
+            var colourRect = (RectTransform)colourRow.transform;
+            colourRect.anchorMin = colourRect.anchorMax = colourRect.pivot = new Vector2(0f, 1f);
+            colourRect.anchoredPosition = new Vector2(446f, -204f);
+            colourRect.sizeDelta = new Vector2(TipWidth, 32f);
+            colourRow.GetComponent<Image>().color = RowRest;
+            colourRow.GetComponent<Button>().transition = Selectable.Transition.None;
+            colourRow.GetComponent<Button>().onClick.AddListener(() => { _newColours = !_newColours; Refresh(); });
+            colourRow.AddComponent<HoverFx>().Bind(colourRow.GetComponent<Image>(), RowRest, RowHover, 1.02f);
+            IconGrid.SlotSounds(colourRow);
 
-            _newColoursBox = Box(rt2, "Check", Bronze, new Vector2(18f, 18f)).GetComponent<Image>();
-            RectTransform box2 = (RectTransform)_newColoursBox.transform;
-            box2.anchorMin = box2.anchorMax = new Vector2(0f, 0.5f);
-            box2.anchoredPosition = new Vector2(16f, 0f);
+            _newColoursBox = Box(colourRect, "Check", Bronze, new Vector2(18f, 18f)).GetComponent<Image>();
+            RectTransform colourBoxRect = (RectTransform)_newColoursBox.transform;
+            colourBoxRect.anchorMin = colourBoxRect.anchorMax = new Vector2(0f, 0.5f);
+            colourBoxRect.anchoredPosition = new Vector2(16f, 0f);
 
-            TextMeshProUGUI label2 = Label(rt2, "Name", 17f, Warm, TextAlignmentOptions.Left, Vector2.zero, new Vector2(290f, 32f));
-            RectTransform labelRect2 = (RectTransform)label2.transform;
-            labelRect2.pivot = new Vector2(0f, 0.5f);
-            labelRect2.anchorMin = labelRect2.anchorMax = new Vector2(0f, 0.5f);
-            labelRect2.anchoredPosition = new Vector2(40f, 0f);
-            label2.text = "New default colours";
+            TextMeshProUGUI colourLabel = Label(colourRect, "Name", 17f, Warm, TextAlignmentOptions.Left, Vector2.zero, new Vector2(290f, 32f));
+            RectTransform colourLabelRect = (RectTransform)colourLabel.transform;
+            colourLabelRect.pivot = new Vector2(0f, 0.5f);
+            colourLabelRect.anchorMin = colourLabelRect.anchorMax = new Vector2(0f, 0.5f);
+            colourLabelRect.anchoredPosition = new Vector2(40f, 0f);
+            colourLabel.text = "New default colours";
 
             _applyLabel = Button(_grid, "Apply to existing pins", Vector2.zero, TipWidth, true, ApplyColours, true);
             ((RectTransform)_applyLabel.transform.parent).anchoredPosition = new Vector2(446f, -244f);
@@ -1358,11 +1358,11 @@ namespace NormeNia
             IconGrid.SlotSounds(rt.gameObject);
 
             // A warm rail under the label, so the bar reads as a button and not a box
-            RectTransform shadow = Box(rt, "Line", Bronze, new Vector2(0f, 2f));
-            shadow.anchorMin = new Vector2(0f, 0f);
-            shadow.anchorMax = new Vector2(1f, 0f);
-            shadow.pivot = new Vector2(0.5f, 0f);
-            shadow.anchoredPosition = Vector2.zero;
+            RectTransform rail = Box(rt, "Line", Bronze, new Vector2(0f, 2f));
+            rail.anchorMin = new Vector2(0f, 0f);
+            rail.anchorMax = new Vector2(1f, 0f);
+            rail.pivot = new Vector2(0.5f, 0f);
+            rail.anchoredPosition = Vector2.zero;
 
             TextMeshProUGUI label = Label(rt, "Text", 18f, Warm, TextAlignmentOptions.Center, Vector2.zero, new Vector2(width, 38f));
             label.text = text;
