@@ -465,8 +465,7 @@ namespace NormeNia
             colors.pressedColor = new Color(0.8f, 0.6f, 0.3f, 1f);
             button.colors = colors;
             // Pick reads Index at click time, so a reused row picks the entry it shows then.
-            Row captured = row;
-            button.onClick.AddListener(() => Pick(captured));
+            button.onClick.AddListener(() => Pick(row));
 
             var iconGo = new GameObject("Icon", typeof(RectTransform), typeof(Image));
             iconGo.transform.SetParent(row.Go.transform, false);

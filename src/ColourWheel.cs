@@ -270,14 +270,13 @@ namespace NormeNia
             // ----- the wheel -------------------------------------------------------
             Texture2D tex = new Texture2D(WheelPixels, WheelPixels, TextureFormat.RGBA32, false);
             tex.wrapMode = TextureWrapMode.Clamp;
-            float pixels = WheelPixels;
             for (int row = 0; row < WheelPixels; row++)
             {
                 for (int col = 0; col < WheelPixels; col++)
                 {
                     // Pixel centres are mapped to -1..1; column 0 gives (0.5 - 64) / 64 ≈ -0.99.
-                    float nx = (col + 0.5f - pixels / 2f) / (pixels / 2f);
-                    float ny = (row + 0.5f - pixels / 2f) / (pixels / 2f);
+                    float nx = (col + 0.5f - WheelPixels / 2f) / (WheelPixels / 2f);
+                    float ny = (row + 0.5f - WheelPixels / 2f) / (WheelPixels / 2f);
                     float dist = Mathf.Sqrt(nx * nx + ny * ny);
                     // Uses the same hue formula as WheelInput. Saturation grows with radius and is
                     // capped at 1 past the rim. Value stays at 1, and Refresh darkens the wheel by
@@ -287,7 +286,7 @@ namespace NormeNia
                     // Alpha is (1 - dist) × 32: opaque inside, fading to zero over the last two
                     // pixels of the 64-pixel radius. The clamp turns the negative values outside
                     // the rim into 0.
-                    c.a = Mathf.Clamp01((1f - dist) * pixels / 2f * 0.5f);
+                    c.a = Mathf.Clamp01((1f - dist) * WheelPixels / 2f * 0.5f);
                     tex.SetPixel(col, row, c);
                 }
             }

@@ -1219,7 +1219,7 @@ namespace NormeNia
             if (_tip == null)
                 return;
 
-            Vector2 at = (Vector2)ZInput.pointerPosition;
+            Vector2 at = ZInput.pointerPosition;
             Item hovered = null;
 
             // Rows are not hit-tested while a picker is open, since the picker sits over them.

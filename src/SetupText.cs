@@ -1,5 +1,4 @@
 using System.Collections.Generic;
-using BepInEx.Configuration;
 
 namespace NormeNia
 {
@@ -54,7 +53,7 @@ namespace NormeNia
                 // Categories with no settings, or with an empty config description, get no
                 // desc_row entry.
                 Plugin.CategorySettings settings = Plugin.SettingsFor(pair.Key);
-                string configText = settings == null ? null : ((ConfigEntryBase)settings.Enabled).Description.Description;
+                string configText = settings == null ? null : settings.Enabled.Description.Description;
                 if (!string.IsNullOrEmpty(configText))
                 {
                     // Registered with the same key and the same first-sentence cut that

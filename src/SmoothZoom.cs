@@ -271,7 +271,7 @@ namespace NormeNia
             RectTransform image = (RectTransform)map.m_mapImageLarge.transform;
             Vector2 local;
             // A null camera is passed, which suits a screen-space overlay canvas.
-            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(image, (Vector2)ZInput.pointerPosition, null, out local))
+            if (!RectTransformUtility.ScreenPointToLocalPointInRectangle(image, ZInput.pointerPosition, null, out local))
             {
                 return;
             }
