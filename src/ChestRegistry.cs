@@ -25,9 +25,8 @@ namespace NormeNia
         public static IEnumerable<Container> Alive()
         {
             // Walking backwards keeps RemoveAt from shifting entries not yet visited, so the
-            // newest containers come first.
-            // Walking backwards lets RemoveAt drop an entry without skipping the next; entries are
-            // dropped only as far as the caller enumerates.
+            // newest containers come first. Entries are dropped only as far as the caller
+            // enumerates.
             for (int i = Live.Count - 1; i >= 0; i--)
             {
                 // Unity's equality reports destroyed objects as null.

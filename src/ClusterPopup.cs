@@ -36,12 +36,10 @@ namespace NormeNia
             // it.
             if (ClusterInspector.IsOpen || group == null || group.Count == 0) return false;
             // The panel is rebuilt whenever the map root changes, because the positions Place
-            // receives are local to that root.
-            // The panel is rebuilt whenever the map root changes, because a panel parented under
-            // an old root would be destroyed or invisible with it.
+            // receives are local to that root, and a panel parented under an old root would be
+            // destroyed or invisible with it.
             if (_panel == null || _panel.transform.parent != root) Build(root);
             if (_panel == null) return false;
-            // With no local player, distances are measured from the leader's own position.
             // Distances are measured from the local player when one exists, otherwise from the
             // leader itself, so the nearest distance of the leader's own kind reads 0 m.
             var player = Player.m_localPlayer != null ? Player.m_localPlayer.transform.position : leader.m_pos;
@@ -52,10 +50,9 @@ namespace NormeNia
             foreach (var pin in group)
             {
                 var name = Labels.Localize(string.IsNullOrEmpty(pin.m_name) ? "Pin" : pin.m_name);
-                // A pin standing for merged repeats counts as that many. A group of three pins,
-                // one of which merges four, totals 6 pins.
-                // A merged pin counts for every pin it stands for, so row counts and the total
-                // match the badge number rather than the member list length.
+                // A pin standing for merged repeats counts as that many, so row counts and the
+                // total match the badge number rather than the member list length. A group of
+                // three pins, one of which merges four, totals 6 pins.
                 var count = Crowding.MergedCount(pin);
                 var distance = Utils.DistanceXZ(player, pin.m_pos);
                 // Pins whose localized names match share one row. Their counts add up, and the

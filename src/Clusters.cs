@@ -22,10 +22,6 @@ namespace NormeNia
         /// In icon widths. The radius used is 2^level times this, so level 5 gives 35.2 m.
         /// </summary>
         private const float RadiusInIcons = 1.1f;       // pins that close together are one cluster
-        /// <summary>
-        /// Never read in the code shown; the band switch below uses its own 0.67 margin.
-        /// </summary>
-        private const float HysteresisSteps = 0.17f;
 
         private static readonly Dictionary<Minimap.PinData, int> Leaders = new Dictionary<Minimap.PinData, int>();
         private static readonly List<Minimap.PinData> Members = new List<Minimap.PinData>();
@@ -255,10 +251,8 @@ namespace NormeNia
                 // one category clusters apart
                 var tier = mixed && !IncludeAll ? PriorityZoom.TierOfKey(PinRecord.KeyOfIndexed(pin)) : 0;
                 // With mixed clusters, a pin with a tier above zero groups with others of that
-                // tier whatever their type; every other pin groups by its type.
-                // With mixed clusters on, pins are bucketed by priority tier, stored as negative
-                // keys so they cannot collide with pin type values; otherwise each pin type is its
-                // own bucket.
+                // tier whatever their type, under a negative key so it cannot collide with pin
+                // type values; every other pin groups by its type.
                 var group = tier > 0 ? -tier : (int)pin.m_type;
                 List<Minimap.PinData> list;
                 if (!byType.TryGetValue(group, out list)) byType[group] = list = new List<Minimap.PinData>();

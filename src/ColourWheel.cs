@@ -242,9 +242,8 @@ namespace NormeNia
             // Loads the file first. Without this, the write below would replace the stored colours
             // with this one, and the next read of Recent would add it a second time.
             _ = Recent;
-            // Colours are compared as 8-bit hex, so any that round to the same value count as one.
-            // The match is moved to the front.
-            // Compared as RGB hex, so colours that differ only in alpha count as one entry.
+            // Colours are compared as 8-bit RGB hex, so any that round to the same value, or that
+            // differ only in alpha, count as one. The match is moved to the front.
             RecentList.RemoveAll(x => ColorUtility.ToHtmlStringRGB(x) == ColorUtility.ToHtmlStringRGB(c));
             RecentList.Insert(0, c);
             // Keeps the newest five; the oldest falls off the end.

@@ -143,9 +143,7 @@ namespace NormeNia
             {
                 return "";
             }
-            // Only a full stop followed by a space counts as a sentence end, so a full stop at the
-            // very end, or one followed by a line break, leaves the text whole. "Pins for ore. Off
-            // by default." gives "Pins for ore."; an index of zero is treated as no end at all.
+            // A full stop followed by a line break is no sentence end either.
             int end = configText.IndexOf(". ");
             if (end <= 0)
             {
