@@ -870,8 +870,7 @@ namespace NormeNia
             TextMeshProUGUI more = Label(_grid, "More", 15f,
                 new Color(Warm.r, Warm.g, Warm.b, 0.6f), TextAlignmentOptions.TopLeft, new Vector2(0f, -330f), new Vector2(788f, 60f));
             more.textWrappingMode = TextWrappingModes.Normal;
-            more.text = "Everything in this menu can be changed again: press P on the large map, or use the first button in the mod settings " +
-                "(F1 with Configuration Manager). The rest of the mod's settings are there too. Press Next to choose what gets a pin.";
+            more.text = MoreSettings + " Press Next to choose what gets a pin.";
 
             // What a pin looks like when a kind has no colour of its own, and the
             // button that paints the pins already on the map the way new ones come out.
