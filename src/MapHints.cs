@@ -228,15 +228,15 @@ internal static class MapHints
         CentreBar(hints);
     }
 
+    private static float _spreadAt = -10f;
+    private static readonly Vector3[] Corners = new Vector3[4];
+    private static readonly Dictionary<TextMeshProUGUI, float> BaseFont = new Dictionary<TextMeshProUGUI, float>();
+
     /// <summary>
     /// Fits the hint row between the map's edges, or the icon picker's panel
     /// when it is open: the labels' fonts shrink down to MinFont first, then the
     /// gaps are spread between MinGap and MaxGap. Re-measured at most twice a second.
     /// </summary>
-    private static float _spreadAt = -10f;
-    private static readonly Vector3[] Corners = new Vector3[4];
-    private static readonly Dictionary<TextMeshProUGUI, float> BaseFont = new Dictionary<TextMeshProUGUI, float>();
-
     private static void Spread(Minimap map)
     {
         if (_row == null || _hints == null || map.m_largeRoot == null)

@@ -1,9 +1,5 @@
 using System;
 using HarmonyLib;
-using UnityEngine;
-using UnityEngine.EventSystems;
-using UnityEngine.UI;
-using BepInEx.Configuration;
 
 namespace NormeNia
 {

@@ -1,12 +1,3 @@
-using HarmonyLib;
-using BepInEx;
-using System.Reflection.Emit;
-using UnityEngine;
-using BepInEx.Configuration;
-using UnityEngine.UI;
-
-
-
 namespace NormeNia
 {
     /// <summary>
