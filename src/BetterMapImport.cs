@@ -1,4 +1,6 @@
 using System;
+using System.Collections.Generic;
+using System.Globalization;
 using System.Linq;
 using System.Text.RegularExpressions;
 using BepInEx.Bootstrap;
@@ -25,10 +27,10 @@ namespace NormeNia
             // category number, x, z.
             if (!player.m_customData.TryGetValue(Key, out string data) || string.IsNullOrEmpty(data)) return 0;
 
-            System.Collections.Generic.List<Minimap.PinData> pins = MinimapAccess.GetPins(map);
+            List<Minimap.PinData> pins = MinimapAccess.GetPins(map);
             if (pins == null) return 0;
             // Invariant culture keeps the UID text independent of the player's locale.
-            string world = ZNet.instance.GetWorldUID().ToString(System.Globalization.CultureInfo.InvariantCulture);
+            string world = ZNet.instance.GetWorldUID().ToString(CultureInfo.InvariantCulture);
             int taken = 0, skipped = 0;
 
             foreach (string piece in data.Split('|'))
@@ -39,12 +41,12 @@ namespace NormeNia
                 // Malformed entries and entries from other worlds are skipped without being
                 // counted.
                 if (part.Length != 4 || part[0] != world || !int.TryParse(part[1],
-                        System.Globalization.NumberStyles.Integer,
-                        System.Globalization.CultureInfo.InvariantCulture, out their)
-                    || !float.TryParse(part[2], System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out x)
-                    || !float.TryParse(part[3], System.Globalization.NumberStyles.Float,
-                        System.Globalization.CultureInfo.InvariantCulture, out z)) continue;
+                        NumberStyles.Integer,
+                        CultureInfo.InvariantCulture, out their)
+                    || !float.TryParse(part[2], NumberStyles.Float,
+                        CultureInfo.InvariantCulture, out x)
+                    || !float.TryParse(part[3], NumberStyles.Float,
+                        CultureInfo.InvariantCulture, out z)) continue;
 
                 // A saved, unowned pin of a matching type lying within a unit of the recorded position.
                 Minimap.PinData theirs = pins.FirstOrDefault(p => p != null && p.m_save && p.m_ownerID == 0

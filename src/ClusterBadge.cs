@@ -61,10 +61,10 @@ internal static class ClusterBadge
         var go = new GameObject("LanrorioBadge", typeof(RectTransform), typeof(Image));
         go.transform.SetParent(marker, false);
         var rt = (RectTransform)go.transform;
-        rt.anchorMin = rt.anchorMax = new UnityEngine.Vector2(1f, 0f);
-        rt.pivot = new UnityEngine.Vector2(0.5f, 0.5f);
-        rt.anchoredPosition = new UnityEngine.Vector2(-3f, 5f);   // just inside the icon's bottom-right corner
-        rt.sizeDelta = new UnityEngine.Vector2(20f, 20f);
+        rt.anchorMin = rt.anchorMax = new Vector2(1f, 0f);
+        rt.pivot = new Vector2(0.5f, 0.5f);
+        rt.anchoredPosition = new Vector2(-3f, 5f);   // just inside the icon's bottom-right corner
+        rt.sizeDelta = new Vector2(20f, 20f);
         var img = go.GetComponent<Image>();
         img.sprite = IconGrid.Disc();
         img.color = new Color(0.07f, 0.06f, 0.05f, 0.95f);
@@ -74,9 +74,9 @@ internal static class ClusterBadge
         var ring = new GameObject("Ring", typeof(RectTransform), typeof(Image));
         ring.transform.SetParent(go.transform, false);
         var rrt = (RectTransform)ring.transform;
-        rrt.anchorMin = UnityEngine.Vector2.zero;
-        rrt.anchorMax = UnityEngine.Vector2.one;
-        rrt.offsetMin = rrt.offsetMax = UnityEngine.Vector2.zero;
+        rrt.anchorMin = Vector2.zero;
+        rrt.anchorMax = Vector2.one;
+        rrt.offsetMin = rrt.offsetMax = Vector2.zero;
         var ri = ring.GetComponent<Image>();
         ri.sprite = IconGrid.Ring();
         ri.raycastTarget = false;
@@ -84,12 +84,12 @@ internal static class ClusterBadge
         var count = new GameObject("Count", typeof(RectTransform));
         count.transform.SetParent(go.transform, false);
         var crt = (RectTransform)count.transform;
-        crt.anchorMin = UnityEngine.Vector2.zero;
-        crt.anchorMax = UnityEngine.Vector2.one;
+        crt.anchorMin = Vector2.zero;
+        crt.anchorMax = Vector2.one;
         // Widens the label 4 units past each side of the 20-unit disc, giving "99+" room on one
         // line.
-        crt.offsetMin = new UnityEngine.Vector2(-4f, 0f);
-        crt.offsetMax = new UnityEngine.Vector2(4f, 0f);
+        crt.offsetMin = new Vector2(-4f, 0f);
+        crt.offsetMax = new Vector2(4f, 0f);
         var t = Fonts.AddLabel(count);
         t.alignment = TextAlignmentOptions.Center;
         t.fontSize = 11;
@@ -105,8 +105,8 @@ internal static class ClusterBadge
         // gold.
         // Tinted by size so dense clusters stand out without reading the number.
         var tint = mixed
-            ? new UnityEngine.Color(0.45f, 0.75f, 0.8f, 1f)   // mixed clump
-            : count >= 100 ? IconGrid.SelectedGold : count >= 10 ? IconGrid.Bronze : new UnityEngine.Color(0.85f, 0.82f, 0.74f, 1f);
+            ? new Color(0.45f, 0.75f, 0.8f, 1f)   // mixed clump
+            : count >= 100 ? IconGrid.SelectedGold : count >= 10 ? IconGrid.Bronze : new Color(0.85f, 0.82f, 0.74f, 1f);
 
         var ring = badge.transform.Find("Ring").GetComponent<Image>();
         // Assigned only on change so an unchanged badge isn't marked dirty every sync.
@@ -115,7 +115,7 @@ internal static class ClusterBadge
         var label = badge.GetComponentInChildren<TextMeshProUGUI>();
         var text = count > 99 ? "99+" : count.ToString();
         if (label.text != text) label.text = text;
-        label.color = UnityEngine.Color.white;
+        label.color = Color.white;
     }
 }
 
