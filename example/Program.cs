@@ -176,7 +176,7 @@ public sealed class Session
                 Tap(Enum.Parse<KeyCode>(w[1], true), Modifier(w));
                 break;
             case "drag":
-                // Not in JOBS.md's list: the picker's place is set by dragging it (job 8).
+                // The icon picker's place is set by dragging it.
                 Vector3 from = Input.mousePosition;
                 Input.SetKey(KeyCode.Mouse0, true);
                 for (int i = 0; i <= 10; i++)

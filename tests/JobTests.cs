@@ -1,5 +1,5 @@
-// One short test per job of JOBS.md, each played as the player would through the example host,
-// on the plug-in as the loader loaded it.
+// One short test per thing the player does with the mod, played as the player would through the
+// example host, on the plug-in as the loader loaded it.
 using System.IO;
 using System.Linq;
 using System.Reflection;
@@ -16,7 +16,7 @@ public class JobTests : Fixture
     private static readonly Color Red = new Color(1f, 0f, 0f, 1f);
 
     [Fact]
-    public void Job01_Start_WritesSettingsAndTemplate_RelabelsByLanguage_DrawsChoiceButtons()
+    public void Start_WritesSettingsAndTemplate_RelabelsByLanguage_DrawsChoiceButtons()
     {
         Assert.Contains("## Ask before a right-click deletes a pin.\n## \n## AutoPinsOnly asks", File.ReadAllText(Config.ConfigFilePath));
         string template = File.ReadAllText(Path.Combine(Dir, "carturpins_names_english_template.txt"));
@@ -33,7 +33,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job02_Clusters_FormWithBadge_MixByTier_SplitOnZoom_OffShowsAll()
+    public void Clusters_FormWithBadge_MixByTier_SplitOnZoom_OffShowsAll()
     {
         // A cluster outside the view comes first: its marker is gone, and the pins after it are still drawn.
         for (int z = 0; z <= 20; z += 10)
@@ -58,7 +58,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job03_Hover_LabelsAutoYoursSharedAndCluster_WithPopup()
+    public void Hover_LabelsAutoYoursSharedAndCluster_WithPopup()
     {
         Auto(PinCategory.Dungeon, "Crypt", -200, 0);
         Session.Map.AddPin(new Vector3(-200, 0, 200), Minimap.PinType.Icon0, "Theirs", true, false, 42L);
@@ -78,7 +78,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job04_ClusterClick_ZoomsInspectsAndFansPerSetting()
+    public void ClusterClick_ZoomsInspectsAndFansPerSetting()
     {
         for (int x = 100; x <= 130; x += 15)
             Auto(PinCategory.Ore, "Copper", x, 100);
@@ -105,7 +105,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job05_SmoothZoom_EasesTowardsCursor_PrecisionKey_OffGivesGameZoom()
+    public void SmoothZoom_EasesTowardsCursor_PrecisionKey_OffGivesGameZoom()
     {
         Run("map", "at 1000 0");
         Assert.Contains("zoom 0.1000 -> 0.0833", Run("wheel 1"));
@@ -119,7 +119,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job06_Delete_AsksForAutoPins_RefusesClusters_CtrlZRestores()
+    public void Delete_AsksForAutoPins_RefusesClusters_CtrlZRestores()
     {
         Auto(PinCategory.Dungeon, "Crypt", -200, 0);
         for (int x = 100; x <= 130; x += 15)
@@ -138,7 +138,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job07_KeyHints_AndHidingKeys()
+    public void KeyHints_AndHidingKeys()
     {
         Auto(PinCategory.Dungeon, "Crypt", -200, 0);
         Run("pin -100 0 Mine", "map");
@@ -158,7 +158,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job08_IconPicker_ChoosesNextPinIcon_ShiftClickRepoints_FilterFades_DragSaves()
+    public void IconPicker_ChoosesNextPinIcon_ShiftClickRepoints_FilterFades_DragSaves()
     {
         Auto(PinCategory.Dungeon, "Crypt", -200, 0);
         Run("map", "ui Cell#3");
@@ -181,7 +181,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job09_PinDrawing_ColourLootedFilterLabelsHiddenAndMerged()
+    public void PinDrawing_ColourLootedFilterLabelsHiddenAndMerged()
     {
         Minimap.PinData painted = Auto(PinCategory.Dungeon, "Crypt", -200, 0);
         PinStyles.Set(painted.m_pos, new PinStyles.Style { Colour = PinStyles.ToCode(Red), Alpha = 0.5f });
@@ -203,7 +203,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job10_Sharing_HoldsBackPerMode_AndRestoresSaveFlags()
+    public void Sharing_HoldsBackPerMode_AndRestoresSaveFlags()
     {
         Auto(PinCategory.Dungeon, "Crypt", -200, 0);
         Run("pin -100 0 Mine");
@@ -218,7 +218,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job11_Picked_RemovesAutoPinOfNonRespawningPlantOrItem()
+    public void Picked_RemovesAutoPinOfNonRespawningPlantOrItem()
     {
         Auto(PinCategory.Pickable, null, 30, 30, "Mushroom");
         Auto(PinCategory.Pickable, null, 60, 60, "Stone");
@@ -233,7 +233,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job12_Bed_SpawnBedCarriesTheOneHomePin()
+    public void Bed_SpawnBedCarriesTheOneHomePin()
     {
         Run("bed 50 60", "bed 70 80");
         Minimap.PinData home = Assert.Single(Session.Map.HostPins(), p => p.m_name == "Home");
@@ -243,7 +243,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job13_BossDiscovery_PlacesAltarPin_SaysExists_AndLocationPinsGiveWay()
+    public void BossDiscovery_PlacesAltarPin_SaysExists_AndLocationPinsGiveWay()
     {
         Auto(PinCategory.Trader, "Haldor", -600, -500);
         Assert.Contains("message: TopLeft: Pin added: Eikthyr", Run("vegvisir Eikthyrnir Eikthyr 0 0"));
@@ -260,7 +260,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job14_Tombstone_OwnRecoveryClearsDeathPin_AnothersDoesNot()
+    public void Tombstone_OwnRecoveryClearsDeathPin_AnothersDoesNot()
     {
         Run("die 10 10", "recover 10 10 other");
         Assert.Contains(Session.Map.HostPins(), p => p.m_type == Minimap.PinType.Death);
@@ -269,7 +269,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job15_Saving_QuitWritesRecords_SameWorldHasThem_AnotherDoesNot()
+    public void Saving_QuitWritesRecords_SameWorldHasThem_AnotherDoesNot()
     {
         Run("vegvisir Eikthyrnir Eikthyr 0 0", "pin -100 0 Mine");
         PinStyles.Set(new Vector3(400, 0, -300), new PinStyles.Style { Colour = PinStyles.ToCode(Red), Alpha = 1f });
@@ -284,7 +284,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job16_BetterMapImport_TakesOverThisWorldsPinsOnce_UnlessBetterMapIsLoaded()
+    public void BetterMapImport_TakesOverThisWorldsPinsOnce_UnlessBetterMapIsLoaded()
     {
         string uid = ZNet.instance.GetWorldUID().ToString();
         string text = $"bettermap {uid};0;100;100|{uid};3;0;50|1;0;300;300";
@@ -302,7 +302,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job17_SetupMenu_HuginOpensItOnce_RowsSaveOnlyOnDone()
+    public void SetupMenu_HuginOpensItOnce_RowsSaveOnlyOnDone()
     {
         Run("spawn", "talk", "frames 700");
         Assert.Contains("Panel: Hugin's map | Page 1 of 9", Seen);
@@ -331,7 +331,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job18_ApplyColours_RepaintsAutoPins_NewDefaultColours_IconChangeRepoints()
+    public void ApplyColours_RepaintsAutoPins_NewDefaultColours_IconChangeRepoints()
     {
         Run("set NewDefaultColours false", "vegvisir Eikthyrnir Eikthyr 0 0", "map");
         Assert.Contains("Eikthyr | BossEikthyr | at 400,-300 | shown at 960,540 | #FFFFFF", Seen);
@@ -346,7 +346,7 @@ public class JobTests : Fixture
     }
 
     [Fact]
-    public void Job19_RecentColours_NewestFirst_KeptAcrossSessions()
+    public void RecentColours_NewestFirst_KeptAcrossSessions()
     {
         Run("map", "key P", "ui Next", "ui Colour", "ui Bar", "ui Close", "ui Colour#2", "ui Bar", "ui Close");
         string[] kept = File.ReadAllLines(Path.Combine(Dir, "carturpins_recent_colours.txt"));
