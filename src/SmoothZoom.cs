@@ -39,7 +39,7 @@ namespace NormeNia
         // How far from the centre a point may lie.
         const float WorldEdge = 10500f;
 
-        // Where the last box said the zoom should be, and where it was read back
+        // Where the last tick said the zoom should be, and where it was read back
         // after: the write back is the glide's own, so the difference between
         // the two is one the player made - a click, or the keyboard.
         static float _target;
